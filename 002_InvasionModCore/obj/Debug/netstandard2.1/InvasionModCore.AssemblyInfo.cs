@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("InvasionModCore")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+f3ccfdac8e0064f2290c87456269bf796ac99ff3")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+7e4f399075576ac776072edefd3218156c93eda3")]
 [assembly: System.Reflection.AssemblyProductAttribute("InvasionModCore")]
 [assembly: System.Reflection.AssemblyTitleAttribute("InvasionModCore")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
