@@ -8,6 +8,15 @@ using System.Reflection;
 
 namespace UnityEngine
 {
+    /// <summary>Marks a component that needs another on its object; AddComponent adds that one first.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class RequireComponent : Attribute
+    {
+        internal readonly Type Type;
+
+        public RequireComponent(Type requiredComponent) { Type = requiredComponent; }
+    }
+
     public class Component : Object
     {
         public GameObject gameObject { get; internal set; }
@@ -55,6 +64,8 @@ namespace UnityEngine
                 Send(value ? "OnEnable" : "OnDisable");
             }
         }
+
+        public bool isActiveAndEnabled => _enabled && gameObject != null && gameObject.activeInHierarchy;
 
         internal void Attached()
         {

@@ -47,6 +47,11 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            foreach (RequireComponent need in type.GetCustomAttributes(typeof(RequireComponent), true))
+            {
+                if (need.Type == typeof(RectTransform)) { if (!(transform is RectTransform)) transform.HandOver(new RectTransform()); }
+                else if (GetComponent(need.Type) == null) AddComponent(need.Type);
+            }
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
             c.name = name;

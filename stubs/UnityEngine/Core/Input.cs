@@ -13,6 +13,8 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => Down.Contains(key);
     }
 
+    public enum CursorLockMode { None, Locked, Confined }
+
     public enum KeyCode
     {
         None = 0,

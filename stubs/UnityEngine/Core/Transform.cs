@@ -42,6 +42,22 @@ namespace UnityEngine
             return null;
         }
 
+        /// <summary>Puts another transform in this one's place, with its parent and children, as Unity
+        /// turns a Transform into a RectTransform when a UI component is added.</summary>
+        internal void HandOver(Transform to)
+        {
+            CopyTo(to);
+            to.gameObject = gameObject;
+            to.name = name;
+            gameObject.Components[0] = to;
+            to._parent = _parent;
+            if (_parent != null) _parent.Children[_parent.Children.IndexOf(this)] = to;
+            foreach (Transform child in Children) { child._parent = to; to.Children.Add(child); }
+            Children.Clear();
+            _parent = null;
+            m_destroyed = true;
+        }
+
         internal virtual void CopyTo(Transform other)
         {
             other.localPosition = localPosition;
