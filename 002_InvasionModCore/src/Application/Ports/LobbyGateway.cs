@@ -4,6 +4,7 @@ using InvasionMod.Core.Domain.Net;
 using InvasionMod.Core.Domain.Progression;
 using InvasionMod.Core.Domain.Spawn;
 using InvasionMod.Core.Domain.Stash;
+using InvasionMod.Core.Domain.Visit;
 
 namespace InvasionMod.Core.Application.Ports
 {
@@ -79,23 +80,23 @@ namespace InvasionMod.Core.Application.Ports
         /// The default value has Online false, which makes it the Offline status.
         /// </summary>
         public DestinationStatus(
-            bool online,
-            int networkVersion,
-            bool passwordProtected,
-            string serverName,
-            int playerCount,
-            int playerLimit,
-            string serverType,
-            object joinToken)
+            bool Online,
+            int NetworkVersion,
+            bool IsPasswordProtected,
+            string ServerName,
+            int PlayerCount,
+            int PlayerLimit,
+            string JoinType,
+            object JoinToken)
         {
-            Online = online;
-            NetworkVersion = networkVersion;
-            PasswordProtected = passwordProtected;
-            ServerName = serverName;
-            PlayerCount = playerCount;
-            PlayerLimit = playerLimit;
-            ServerType = serverType;
-            JoinToken = joinToken;
+            this.Online = Online;
+            this.NetworkVersion = NetworkVersion;
+            PasswordProtected = IsPasswordProtected;
+            this.ServerName = ServerName;
+            this.PlayerCount = PlayerCount;
+            this.PlayerLimit = PlayerLimit;
+            ServerType = JoinType;
+            this.JoinToken = JoinToken;
         }
 
         /// <summary>The default, equal to "the world has closed".</summary>
@@ -249,6 +250,8 @@ namespace InvasionMod.Core.Application.Ports
         /// <summary>Shows a plain notification about the mod to the local player.</summary>
         void NotifyPlayer(string message);
         void NotifyBlocked(string itemName, int worldTier);
+        /// <summary>Shows a banner at a turning point of the invasion, with its sound.</summary>
+        void ShowBanner(Banner banner);
     }
 
     /// <summary>
@@ -286,9 +289,10 @@ namespace InvasionMod.Core.Application.Ports
         void BroadcastHostDied(string hostName, long killerPeer);
         void BroadcastPlayerDied(string playerName, long killerPeer);
         /// <summary>
-        /// Sent by the arriving traveller, carrying his character tier.
+        /// Sent by the arriving traveller, carrying his character tier and his pact badge
+        /// (CovenantBadge.Code, 0 for none).
         /// </summary>
-        void AnnounceInvader(int characterTier);
+        void AnnounceInvader(int characterTier, int covenantBadge);
         /// <summary>
         /// True when an invasion starts or a newcomer joins during one; false once the last invader
         /// is gone.

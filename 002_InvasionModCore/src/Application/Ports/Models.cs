@@ -8,7 +8,11 @@ namespace InvasionMod.Core.Application.Ports
         /// </summary>
         MenuNotReady,
         Started,
-        NoHomeWorld
+        NoHomeWorld,
+        /// <summary>The home gateway's name for MenuNotReady: try again later.</summary>
+        Retry = MenuNotReady,
+        /// <summary>The home gateway's name for NoHomeWorld.</summary>
+        NotFound = NoHomeWorld
     }
 }
 

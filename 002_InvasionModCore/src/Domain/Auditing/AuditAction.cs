@@ -6,6 +6,8 @@ namespace InvasionMod.Core.Domain.Auditing
     public enum AuditAction
     {
         Notify,
-        Kick
+        Kick,
+        /// <summary>The host audit's name for Notify.</summary>
+        Report = Notify
     }
 }

@@ -52,14 +52,29 @@ namespace InvasionMod.Core.Domain.Net
         /// <summary>Devuelve el motivo del fallo o null si todo coincide.</summary>
         public static string Check(VisitorReport report, string hostVersion, string expectedFingerprint, int worldTier)
         {
-            return Evaluate(report, hostVersion, expectedFingerprint, worldTier, forVisitor: false);
+            return Evaluate(report, hostVersion, expectedFingerprint, worldTier, true, forVisitor: false);
+        }
+
+        /// <summary>
+        /// As <see cref="Check(VisitorReport, string, string, int)"/>; a visitor who is no invader
+        /// (a friend of the host) has no cap, so only his version and mods are checked.
+        /// </summary>
+        public static string Check(VisitorReport report, string hostVersion, string expectedFingerprint, int worldTier, bool isInvader)
+        {
+            return Evaluate(report, hostVersion, expectedFingerprint, worldTier, isInvader, forVisitor: false);
         }
 
         /// <summary>Igual que <see cref="Check"/>, pero le habla al jugador y
         /// no al host.</summary>
         public static string Explain(VisitorReport report, string hostVersion, string expectedFingerprint, int worldTier)
         {
-            return Evaluate(report, hostVersion, expectedFingerprint, worldTier, forVisitor: true);
+            return Evaluate(report, hostVersion, expectedFingerprint, worldTier, true, forVisitor: true);
+        }
+
+        /// <summary>The player's wording of the five-argument Check.</summary>
+        public static string Explain(VisitorReport report, string hostVersion, string expectedFingerprint, int worldTier, bool isInvader)
+        {
+            return Evaluate(report, hostVersion, expectedFingerprint, worldTier, isInvader, forVisitor: true);
         }
 
         /// <summary>Cierto cuando la huella del informe coincide con la
@@ -74,7 +89,7 @@ namespace InvasionMod.Core.Domain.Net
         }
 
         private static string Evaluate(VisitorReport report, string hostVersion,
-                                       string expectedFingerprint, int worldTier, bool forVisitor)
+                                       string expectedFingerprint, int worldTier, bool isInvader, bool forVisitor)
         {
             // The checks run in a fixed order and only the first failing reason is returned, so
             // the player is given one thing to fix at a time.
@@ -99,6 +114,9 @@ namespace InvasionMod.Core.Domain.Net
                     ? $"you have other mods loaded besides InvasionMod and Jotunn (fingerprint {fingerprint}). Remove them to join"
                     : $"has other mods loaded besides InvasionMod and Jotunn (fingerprint {fingerprint})";
             }
+
+            if (!isInvader)
+                return null;
 
             // A client claiming a cap looser than the world tier is refused even when its items
             // are within the world tier.
