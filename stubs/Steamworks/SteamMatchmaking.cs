@@ -29,7 +29,7 @@ namespace Steamworks
             };
         }
 
-        /// <summary>The shared lobby folder.</summary>
+        /// <summary>Stand-in only: the shared lobby folder, one "&lt;lobby id&gt;.lobby" file a lobby.</summary>
         public static string Folder
         {
             get
@@ -146,13 +146,9 @@ namespace Steamworks
             return null;
         }
 
-        /// <summary>The mod's filters compare for equality; NotEqual is the one other comparison kept.</summary>
-        private static bool Passes(Lobby lobby, (string key, string value, ELobbyComparison comparison) filter)
-        {
-            lobby.Data.TryGetValue(filter.key, out string value);
-            bool equal = string.Equals(value ?? string.Empty, filter.value, StringComparison.Ordinal);
-            return filter.comparison == ELobbyComparison.k_ELobbyComparisonNotEqual ? !equal : equal;
-        }
+        /// <summary>A filter passes when the lobby holds that value under that key (the one comparison there is).</summary>
+        private static bool Passes(Lobby lobby, (string key, string value, ELobbyComparison comparison) filter) =>
+            lobby.Data.TryGetValue(filter.key, out string value) && string.Equals(value, filter.value, StringComparison.Ordinal);
 
         private sealed class Lobby
         {

@@ -51,7 +51,6 @@ namespace Steamworks
 
     public enum ELobbyType
     {
-        k_ELobbyTypePrivate = 0,
         k_ELobbyTypeFriendsOnly = 1,
         k_ELobbyTypePublic = 2,
     }
@@ -59,14 +58,11 @@ namespace Steamworks
     public enum ELobbyComparison
     {
         k_ELobbyComparisonEqual = 0,
-        k_ELobbyComparisonNotEqual = 3,
     }
 
     public enum ELobbyDistanceFilter
     {
-        k_ELobbyDistanceFilterClose,
         k_ELobbyDistanceFilterDefault,
-        k_ELobbyDistanceFilterFar,
         k_ELobbyDistanceFilterWorldwide,
     }
 }

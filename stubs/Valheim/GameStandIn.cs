@@ -171,6 +171,7 @@ public static class GameStandIn
 
     internal static void UnloadWorld(bool showMenu)
     {
+        foreach (TombStone grave in TombStone.m_graves.ToArray()) Object.Destroy(grave.gameObject);
         Object.Destroy(s_world);
         s_world = null;
         if (showMenu) ShowMenu();

@@ -36,11 +36,24 @@ public class Inventory
     public bool CanAddItem(GameObject prefab, int stack = -1) =>
         prefab != null && prefab.GetComponent<ItemDrop>() != null && FindEmptySlot(true).x >= 0;
 
-    /// <summary>Puts a stack in the first free slot.</summary>
+    /// <summary>Tops up the stacks of the same item, then puts the rest in the first free slot.</summary>
     public bool AddItem(ItemDrop.ItemData item)
     {
+        if (item == null) return false;
+        foreach (ItemDrop.ItemData stack in m_inventory.Where(i => i.m_shared == item.m_shared && i.m_quality == item.m_quality))
+        {
+            int moved = Mathf.Min(item.m_stack, item.m_shared.m_maxStackSize - stack.m_stack);
+            if (moved <= 0) continue;
+            stack.m_stack += moved;
+            item.m_stack -= moved;
+            if (item.m_stack == 0)
+            {
+                Changed(true, false);
+                return true;
+            }
+        }
         Vector2i slot = FindEmptySlot(true);
-        if (item == null || slot.x < 0) return false;
+        if (slot.x < 0) return false;
         item.m_gridPos = slot;
         m_inventory.Add(item);
         Changed(true, false);

@@ -38,8 +38,6 @@ public class ItemDrop : MonoBehaviour
             public string m_name = string.Empty;
             public ItemType m_itemType = ItemType.Material;
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
-            public float m_maxDurability = 100f;
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;

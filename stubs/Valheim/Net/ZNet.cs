@@ -237,7 +237,6 @@ public class ZNet : MonoBehaviour
     {
         peer.m_uid = uid;
         peer.m_playerName = name;
-        peer.m_refPos = position;
         m_routedRpc.AddPeer(peer);
     }
 

@@ -29,8 +29,6 @@ public class ZNetView : MonoBehaviour
     public ZDO GetZDO() => m_zdo;
 
     public bool IsOwner() => m_zdo != null && m_zdo.GetOwner() == ZNet.GetUID();
-
-    public bool IsValid() => m_zdo != null && m_zdo.IsValid();
 }
 
 public class ZNetScene : MonoBehaviour

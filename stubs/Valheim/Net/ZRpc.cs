@@ -33,7 +33,6 @@ public class ZNetPeer
     public long m_uid;
     public string m_playerName = string.Empty;
     public ZDOID m_characterID = ZDOID.None;
-    public Vector3 m_refPos;
 
     /// <summary>Whether the server asked this peer for the world password.</summary>
     public bool m_passwordAsked;

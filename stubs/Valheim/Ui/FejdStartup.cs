@@ -43,7 +43,7 @@ public class FejdStartup : MonoBehaviour
         m_connectionFailedPanel.SetActive(false);
         if (string.IsNullOrEmpty(Game.m_profileFilename)) Game.m_profileFilename = SteamFriends.GetPersonaName();
         m_profiles = new List<PlayerProfile> { Game.Profile(Game.m_profileFilename) };
-        if (ZNet.s_lastError != ZNet.ConnectionStatus.None) ShowConnectionError("$error_" + ZNet.s_lastError.ToString().ToLowerInvariant());
+        if (ZNet.s_lastError != ZNet.ConnectionStatus.None) ShowConnectionError("$error_" + ZNet.s_lastError.ToString().Replace("Error", "").ToLowerInvariant());
         ZNet.s_lastError = ZNet.ConnectionStatus.None;
     }
 

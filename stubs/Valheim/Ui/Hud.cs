@@ -33,7 +33,7 @@ public class MessageHud : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool showAlways = false)
     {
-        string shown = Localization.instance.Localize(text) + (amount > 1 ? " x" + amount : "");
+        string shown = Localization.instance.Localize(text) + (type == MessageType.TopLeft && amount > 1 ? " x" + amount : "");
         if (type == MessageType.Center) m_messageCenterText.text = shown;
         m_shown.Add(type + ": " + shown);
         Debug.Log("MessageHud " + type + ": " + shown);
@@ -154,13 +154,11 @@ public class WarningPopup : PopupBase
 {
     public readonly string m_header;
     public readonly string m_text;
-    public readonly PopupButtonCallback m_okCallback;
 
     public WarningPopup(string header, string text, PopupButtonCallback okButtonPressedCallback, bool localizeText = true)
     {
         m_header = localizeText ? Localization.instance.Localize(header) : header;
         m_text = localizeText ? Localization.instance.Localize(text) : text;
-        m_okCallback = okButtonPressedCallback;
     }
 
     public override string ToString() => m_header + ": " + m_text;
