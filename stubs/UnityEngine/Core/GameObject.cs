@@ -89,10 +89,12 @@ namespace UnityEngine
         internal override void OnDestroying()
         {
             foreach (Transform child in transform.Children.ToList()) child.gameObject.OnDestroying();
-            foreach (Component c in Components.ToList()) c.OnDestroying();
-            transform.SetParent(null, true);
+            foreach (Component c in Components.Skip(1).ToList()) c.OnDestroying();
+            Transform t = transform;
+            t.SetParent(null, true);
             m_destroyed = true;
             All.Remove(this);
+            t.m_destroyed = true;
         }
 
         internal GameObject Clone(Transform parent)
