@@ -1,0 +1,41 @@
+// Stand-in for BepInEx's plugin attributes: BepInPlugin (the plugin's GUID, name and version),
+// BepInDependency and DependencyFlags.
+using System;
+
+namespace BepInEx
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version)
+        {
+            this.GUID = GUID;
+            this.Name = Name;
+            this.Version = new Version(Version);
+        }
+
+        public string GUID { get; }
+        public string Name { get; }
+        public Version Version { get; }
+    }
+
+    [Flags]
+    public enum DependencyFlags
+    {
+        HardDependency = 1,
+        SoftDependency = 2
+    }
+
+    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
+    public class BepInDependency : Attribute
+    {
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        {
+            this.DependencyGUID = DependencyGUID;
+            this.Flags = Flags;
+        }
+
+        public string DependencyGUID { get; }
+        public DependencyFlags Flags { get; }
+    }
+}
