@@ -59,7 +59,7 @@ namespace TelemetryBackend
             if (string.IsNullOrEmpty(Query(url.Query, "key"))) return Error(400, "API key missing.");
             if (!TryParse(text, out JsonElement request) || request.ValueKind != JsonValueKind.Object) return Error(400, "The body is not a JSON object.");
             string uid = NewToken(), refresh = NewToken();
-            File.AppendAllText(AccountsPath, refresh + " " + uid + "\n");
+            Append(AccountsPath, refresh + " " + uid + "\n");
             string idToken = IssueIdToken(uid);
             return (200, "{\"idToken\":\"" + idToken + "\",\"refreshToken\":\"" + refresh + "\",\"expiresIn\":\"" + TokenLifetimeSeconds + "\",\"localId\":\"" + uid + "\"}");
         }
@@ -96,11 +96,17 @@ namespace TelemetryBackend
                 lines.Add(update.GetRawText());
             }
             string now = DateTime.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.ffffff'Z'", CultureInfo.InvariantCulture);
-            File.AppendAllText(StorePath, string.Concat(lines.Select(l => "{\"uid\":\"" + owner.uid + "\",\"commitTime\":\"" + now + "\",\"update\":" + l + "}\n")));
+            Append(StorePath, string.Concat(lines.Select(l => "{\"uid\":\"" + owner.uid + "\",\"commitTime\":\"" + now + "\",\"update\":" + l + "}\n")));
             return (200, "{\"writeResults\":[" + string.Join(",", lines.Select(_ => "{\"updateTime\":\"" + now + "\"}")) + "],\"commitTime\":\"" + now + "\"}");
         }
 
         private static string AccountsPath => StorePath + ".accounts";
+
+        private static void Append(string path, string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
+            File.AppendAllText(path, text);
+        }
 
         private static string IssueIdToken(string uid)
         {
