@@ -99,7 +99,8 @@ namespace InvasionMod.Core.Application.UseCases
             for (int index = count - 1; index >= 0; index--)
             {
                 InventoryEntry entry = _inventory.Get(index);
-                int wanted = _gate.TierOf(entry.Name);
+                // The tier depends on quality too, as in ShouldBlock and the report to the host.
+                int wanted = _gate.TierOf(entry.Name, entry.Quality);
                 if (wanted > tier)
                 {
                     if (entry.Equipped)
@@ -120,7 +121,8 @@ namespace InvasionMod.Core.Application.UseCases
                         CrafterId = entry.CrafterId,
                         CrafterName = entry.CrafterName
                     });
-                    _summary.Add(entry.Name + " (" + TierScale.Name(wanted) + ")");
+                    _summary.Add(entry.Name + (entry.Quality > 2 ? " level " + entry.Quality : string.Empty)
+                        + " (" + TierScale.Name(wanted) + ")");
                     _toRemove.Add(index);
                 }
             }
@@ -154,12 +156,17 @@ namespace InvasionMod.Core.Application.UseCases
         }
         public bool ShouldBlock(string itemName)
         {
+            return ShouldBlock(itemName, 1);
+        }
+        /// <summary>The same, counting the item's quality.</summary>
+        public bool ShouldBlock(string itemName, int quality)
+        {
             // An empty name is never blocked.
             if (!IsActive || string.IsNullOrEmpty(itemName))
             {
                 return false;
             }
-            return _gate.Exceeds(itemName, _session.Tier);
+            return _gate.Exceeds(itemName, quality, _session.Tier);
         }
         public void NotifyBlocked(string itemName)
         {

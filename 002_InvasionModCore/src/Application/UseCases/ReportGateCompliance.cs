@@ -119,7 +119,7 @@ namespace InvasionMod.Core.Application.UseCases
             for (var i = 0; i < count; i++)
             {
                 InventoryEntry entry = _inventory.Get(i);
-                var tier = _gate.TierOf(entry.Name);
+                var tier = _gate.TierOf(entry.Name, entry.Quality);
                 if (tier > highest)
                 {
                     highest = tier;

@@ -7,6 +7,17 @@ using System;
 
 namespace InvasionMod.Core.Application.UseCases
 {
+    /// <summary>Outcome of a host click, for the caller's telemetry.</summary>
+    public enum TravelRequestOutcome
+    {
+        Started,
+        UnknownOwner,
+        OwnWorld,
+        NotInWorld,
+        /// <summary>The name JoinListedWorld compares against: the trip started.</summary>
+        Ok = Started
+    }
+
     /// <summary>
     /// El viaje del invasor al mundo de otro
     ///

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using InvasionMod.Core.Application.Ports;
+using InvasionMod.Core.Domain.Covenants;
 using InvasionMod.Core.Domain.Discovery;
 using InvasionMod.Core.Domain.Visit;
 
@@ -24,6 +26,10 @@ namespace InvasionMod.Core.Application.UseCases
         /// The world's openness and tier gate, passed in as the "world" parameter.
         /// </summary>
         private readonly ToggleWorldOpen _openness;
+        /// <summary>
+        /// The pact each arriving invader announced, so his welcome names him with its title.
+        /// </summary>
+        private readonly Dictionary<long, CovenantBadge> _pacts = new Dictionary<long, CovenantBadge>();
 
         public WelcomeInvader(
             VisitSession visit,
@@ -71,6 +77,19 @@ namespace InvasionMod.Core.Application.UseCases
             return true;
         }
 
+        /// <summary>
+        /// The pact of an invader, sent just before he announces himself.
+        /// </summary>
+        public void OnInvaderPact(long sender, int covenantBadge)
+        {
+            if (!_session.IsHost)
+            {
+                return;
+            }
+
+            _pacts[sender] = CovenantBadge.FromCode(covenantBadge);
+        }
+
         public bool OnInvaderAnnounced(long peer, string playerName, int characterTier)
         {
             if (!_session.IsHost)
@@ -107,7 +126,8 @@ namespace InvasionMod.Core.Application.UseCases
             _network.BroadcastInvasion(true);
             _player.SetPvp(true);
 
-            var name = string.IsNullOrEmpty(playerName) ? "someone" : playerName;
+            _pacts.TryGetValue(peer, out var badge);
+            var name = string.IsNullOrEmpty(playerName) ? "someone" : CovenantTable.TitledName(playerName, badge);
             _log.Info($"Invasion: {name} entro al mundo (peer {peer}).");
             _notifier.NotifyPlayer(Message(name));
             return true;
@@ -118,11 +138,14 @@ namespace InvasionMod.Core.Application.UseCases
         /// </summary>
         public bool OnPeerLeft(long peer) => RemoveInvader(peer, "se fue");
 
-        /// <summary>The invader died, so no peer is leaving: only the count moves.</summary>
-        public bool OnPlayerDied(long peer) => RemoveInvader(peer, "murio");
+        /// <summary>The invader died, so no peer is leaving: only the count moves.
+        /// <paramref name="titledKiller"/> names who slew an invader, with his pact title.</summary>
+        public bool OnPlayerDied(long peer, string titledKiller)
+            => RemoveInvader(peer, string.IsNullOrEmpty(titledKiller) ? "murio" : titledKiller + " mato a");
 
         private bool RemoveInvader(long peer, string what)
         {
+            _pacts.Remove(peer);
             // Off the host, or for a peer that was not an invader, nothing changes.
             if (!_session.IsHost || !_visit.RemoveInvader(peer))
             {
