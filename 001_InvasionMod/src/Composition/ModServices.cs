@@ -14,10 +14,12 @@ using InvasionMod.Core.Domain.World;
 using InvasionMod.Infrastructure.Config;
 using InvasionMod.Infrastructure.Audit;
 using InvasionMod.Infrastructure.Discovery;
+using InvasionMod.Infrastructure.Fx;
 using InvasionMod.Infrastructure.Mods;
 using InvasionMod.Infrastructure.Net;
 using InvasionMod.Infrastructure.Persistence;
 using InvasionMod.Infrastructure.Services;
+using InvasionMod.Infrastructure.Telemetry;
 using InvasionMod.Infrastructure.Travel;
 using InvasionMod.Infrastructure.Ui;
 using InvasionMod.Infrastructure.Valheim;
@@ -98,6 +100,15 @@ public static class ModServices
     public static SearchIndicator SearchIndicator { get; private set; } = null!;
     public static RecordBossDefeat BossDefeat { get; private set; } = null!;
     public static ReportWorldProgress ProgressReport { get; private set; } = null!;
+    public static ShipTelemetry Telemetry { get; private set; } = null!;
+    public static InvasionBanner BannerView { get; private set; } = null!;
+    public static CovenantProgress Covenants { get; private set; } = null!;
+    public static CovenantTag CovenantTag { get; private set; } = null!;
+    public static InvaderAura Aura { get; private set; } = null!;
+    public static CovenantAura CovenantAura { get; private set; } = null!;
+    // PactWindow and InvadedWorld are internal classes, so their properties are internal too.
+    internal static PactWindow PactWindow { get; private set; } = null!;
+    internal static InvadedWorld Invaded { get; private set; } = null!;
 
     public static ItemKey Key { get; private set; } = null!;
     public static ITierResolver TierResolver { get; private set; } = null!;
@@ -119,7 +130,16 @@ public static class ModServices
         // Null settings fail here, before any service exists, so the graph is never half built.
         Settings = settings ?? throw new ArgumentNullException(nameof(settings));
 
-        Log = new JotunnModLogger();
+        // Telemetry ships with the plain logger; every other service logs through the wrapper,
+        // so its errors are shipped too.
+        IModLogger baseLog = new JotunnModLogger();
+        Telemetry = new ShipTelemetry(
+            TelemetryTarget.ApiKey, TelemetryTarget.ProjectId, modVersion,
+            new UnityTelemetryTransport(baseLog), new FileTelemetryIdentity(baseLog), baseLog,
+            () => UnityEngine.Time.realtimeSinceStartup, () => DateTime.UtcNow,
+            () => Settings.TelemetryEnabled, TelemetryTarget.Secrets(), Guid.NewGuid().ToString("N"));
+        Log = new TelemetryModLogger(baseLog, Telemetry);
+        new UnityErrorRelay(Telemetry).Attach();
         Clock = new GameClock();
 
         // Tier resolution: table + resolver, wired to the ObjectDB recipe index.
@@ -140,7 +160,8 @@ public static class ModServices
 
         InvasionTier = new CharacterTierSource(new ValheimKnownItems(), gate);
 
-        Notifier = new HudNotifier();
+        BannerView = new InvasionBanner();
+        Notifier = new HudNotifier(BannerView);
         LocalPlayer = new ValheimPlayerGateway();
         Passwords = new PasswordBroker();
         Visit = new VisitSession();
@@ -170,6 +191,9 @@ public static class ModServices
             () => CreativeGuard.Execute(),
             Log);
         StatusProvider = new InvasionStatusProvider(Visit, Session, Clock);
+        Covenants = new CovenantProgress(
+            Visit, Session, StatusProvider, new ValheimCovenantStore(),
+            () => DateTimeOffset.UtcNow.ToUnixTimeSeconds(), Log, Telemetry);
 
         // Admission and inventory cleaning, both checked against one gate.
         Filter = new EnforceProgressionGate(
@@ -183,13 +207,14 @@ public static class ModServices
 
         // The verification handshake and the mod-set gate, both host side.
         Peers = new ValheimPeerDirectory();
-        Expeller = new ExpelVisitors(Network, Peers, Log, Clock);
+        Expeller = new ExpelVisitors(Network, Peers, Log, Clock, Telemetry);
 
         // Visitors are compared against the policy's clean fingerprint, not this host's own mod
         // set.
         VisitorCheck = new VerifyVisitors(
             Session, InvasionTier, Peers, Expeller, Notifier, Log, Clock,
-            modVersion, () => ModSetPolicy.CleanFingerprint);
+            modVersion, () => ModSetPolicy.CleanFingerprint,
+            peer => Visit.IsInvaderPeer(peer) || InvaderTag.IsInvaderPeer(peer));
 
         VisitorAudit = new AuditVisitorEquipment(Equipment, Expeller, gate, Notifier, Log);
 
@@ -204,15 +229,14 @@ public static class ModServices
         StashRestore = new RestoreStashedItems(
             Inventory, Stash, new ValheimGraveGateway(Log), Log);
 
-        GateReceiver = new ReceiveWorldGate(
-            Visit, Session, Filter, LocalPlayer, Log);
+        GateReceiver = new ReceiveWorldGate(Visit, Session, Filter, Log);
 
         // The skill margin and the mod-set block reason are read on each call, so settings changes
         // apply without a rebuild.
         WorldOpen = new ToggleWorldOpen(
             Visit, Session, InvasionTier, LobbyPublisher, Network,
             new ValheimHostSkillSource(() => Settings.SkillMargin), CreativeGuard,
-            () => ModSetPolicy.BlockReason(Mods.ForeignNames));
+            () => ModSetPolicy.BlockReason(Mods.ForeignNames), Telemetry);
 
         WelcomeInvader = new WelcomeInvader(
             Visit, Session, WorldOpen, Network, LocalPlayer, Notifier, Expeller, Log);
@@ -241,7 +265,7 @@ public static class ModServices
         // Everything below is the travel-between-worlds feature — the menu
         // browser, the invasion chaining, and the overlays their screens sit
         // behind.
-        SearchPanel = new SearchPanel(Log, WorldOpen,
+        SearchPanel = new SearchPanel(Log, WorldOpen, Covenants,
             () => Settings.AdminWorldList,
             () => RandomInvasion.Execute(),
             () => Search.Search(),
@@ -255,17 +279,19 @@ public static class ModServices
         ValheimTravelGateway travelGateway = new();
         Travel = new TravelToWorld(
             Visit, Network, travelGateway, menus, new TravelView(Overlay, SearchPanel),
-            Notifier, Log, Clock, () => InvasionTier.ReadTier());
+            Notifier, Log, Clock, () => InvasionTier.ReadTier(), Telemetry, () => Covenants.Badge.Code);
         HostLost = new DetectHostLost(
             Session, LocalPlayer, new ValheimConnectionMonitor(), menus, Notifier, Log, Clock);
         HomeWorld = new ValheimHomeWorldGateway(Log);
+        // The tag keeps the invader's streak, so it is built before ReturnHome counts it.
+        InvaderTag = new InvaderTag(Visit);
         ReturnHome = new ReturnHome(
             Visit, Session, menus, HomeWorld, Notifier, Log, Clock,
-            new GrantInvasionReward(Visit, Stash, () => UnityEngine.Random.value, Log));
+            new GrantInvasionReward(Visit, Stash, () => UnityEngine.Random.value, Log),
+            new InvaderStreak(InvaderTag), Covenants);
         HostDeath = new EndInvasionOnHostDeath(
-            Visit, Session, Network, Notifier, Log);
+            Visit, Session, Network, Notifier, Log, Telemetry);
         Deaths = new AnnounceDeaths(Session, Network, Notifier, Log, Clock);
-        InvaderTag = new InvaderTag(Visit);
 
         // Player-side discovery and join.
         SteamLobbyDirectory directory = new(
@@ -286,6 +312,13 @@ public static class ModServices
             () => StatusProvider.BlockReason);
 
         SearchIndicator = new SearchIndicator();
+
+        // Pacts and the looks of an invasion: name plates, auras, the pact window, the red sky.
+        CovenantTag = new CovenantTag(Covenants);
+        Aura = new InvaderAura();
+        CovenantAura = new CovenantAura();
+        PactWindow = new PactWindow(Log, Covenants, new PactStones(), Notifier.NotifyPlayer);
+        Invaded = new InvadedWorld();
 
         Log.Info("Servicios del mod armados.");
     }
@@ -350,6 +383,7 @@ public static class ModServices
         StatCaps.Reset();
         Compliance.Reset();
         VisitorCheck.Reset();
+        VisitorAudit.ResetReports();
         Expeller.Reset();
         InvaderSpawn.Reset();
         RandomInvasion.Reset();

@@ -143,7 +143,7 @@ namespace InvasionMod.Infrastructure.Config
         /// La longitud viene del propio juego (<c>m_minimumPasswordLength</c>) cuando está disponible,
         /// para no depender de un número que cambie entre versiones.
         /// </summary>
-        public bool TryValidate(World world, out string error)
+        public bool TryValidate(global::World world, out string error)
         {
             // A null world passes a null name and seed to the policy.
             PasswordValidation result = WorldPasswordPolicy.Validate(Password, MinimumPasswordLength(), world?.m_name, world?.m_seedName);

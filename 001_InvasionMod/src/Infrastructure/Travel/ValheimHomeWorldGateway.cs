@@ -59,7 +59,7 @@ namespace InvasionMod.Infrastructure.Travel
             }
 
             string wanted = PlatformPrefs.GetString("world", "");
-            World? world = FindWorld(wanted);
+            global::World? world = FindWorld(wanted);
             if (world == null)
             {
                 _log.Warning($"No se encontro el mundo propio '{wanted}' para volver.");
@@ -86,20 +86,20 @@ namespace InvasionMod.Infrastructure.Travel
             return HomeStartResult.Started;
         }
 
-        private static World? FindWorld(string name)
+        private static global::World? FindWorld(string name)
         {
             if (string.IsNullOrEmpty(name))
             {
                 return null;
             }
 
-            System.Collections.Generic.List<World>? worlds = SaveSystem.GetWorldList();
+            System.Collections.Generic.List<global::World>? worlds = SaveSystem.GetWorldList();
             if (worlds == null)
             {
                 return null;
             }
 
-            foreach (World world in worlds)
+            foreach (global::World world in worlds)
             {
                 // Returns the first world whose name matches exactly.
                 if (world.m_name == name)

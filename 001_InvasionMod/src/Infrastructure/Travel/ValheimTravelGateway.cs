@@ -9,7 +9,7 @@ namespace InvasionMod.Infrastructure.Travel
 
         public ulong LocalUserId => SteamUser.GetSteamID().m_SteamID;
 
-        public int LocalNetworkVersion => 41;
+        public int LocalNetworkVersion => (int)global::Version.m_networkVersion;
 
         public bool MatchmakingReady => ZSteamMatchmaking.instance != null;
 

@@ -1,4 +1,3 @@
-using InvasionMod.Core.Domain.Pact;
 using UnityEngine;
 
 namespace InvasionMod.Infrastructure.Valheim
