@@ -107,6 +107,12 @@ public class Player : Humanoid
         return true;
     }
 
+    /// <summary>Each frame the local player's maxima follow the foods he has eaten.</summary>
+    private void Update()
+    {
+        if (this == m_localPlayer) UpdateFood();
+    }
+
     private void UpdateFood()
     {
         GetTotalFoodValue(out float hp, out float stamina, out float eitr);

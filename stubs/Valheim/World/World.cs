@@ -47,7 +47,7 @@ public static class PlatformPrefs
     public static void SetString(string key, string value) => s_values[key] = value;
 }
 
-/// <summary>A character as saved between worlds: what it carries and knows, and where it left each world.</summary>
+/// <summary>A character as saved between worlds: what it carries, knows and has eaten, and where it left each world.</summary>
 public class PlayerProfile
 {
     private readonly string m_playerName;
@@ -56,6 +56,7 @@ public class PlayerProfile
     private readonly HashSet<string> m_knownMaterial = new HashSet<string>();
     private readonly Dictionary<string, string> m_customData = new Dictionary<string, string>();
     private readonly Dictionary<Skills.SkillType, float> m_skills = new Dictionary<Skills.SkillType, float>();
+    private readonly List<Player.Food> m_foods = new List<Player.Food>();
     private readonly Dictionary<string, Vector3> m_logoutPoints = new Dictionary<string, Vector3>();
     private string m_guardianPower = string.Empty;
 
@@ -80,6 +81,8 @@ public class PlayerProfile
         m_skills.Clear();
         foreach (Skills.Skill skill in player.GetSkills().GetSkillList()) m_skills[skill.m_info.m_skill] = skill.m_level;
         m_guardianPower = player.GetGuardianPowerName();
+        m_foods.Clear();
+        m_foods.AddRange(player.m_foods);
     }
 
     internal void LoadPlayerData(Player player)
@@ -95,6 +98,7 @@ public class PlayerProfile
         foreach (var pair in m_customData) player.m_customData[pair.Key] = pair.Value;
         foreach (var pair in m_skills) player.GetSkills().SetLevel(pair.Key, pair.Value);
         player.SetGuardianPower(m_guardianPower);
+        player.m_foods.AddRange(m_foods);
     }
 
     internal void SetLogoutPoint(string world, Vector3 point) => m_logoutPoints[world] = point;
