@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using BepInEx;
@@ -57,9 +58,17 @@ namespace InvasionMod.Example
             {
                 string[] words = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                 if (words.Length < 4 || words[0].StartsWith("#")) continue;
-                ObjectDB.instance.AddItem(words[0], words[1],
+                GameObject prefab = ObjectDB.instance.AddItem(words[0], words[1],
                     Enum.Parse<ItemDrop.ItemData.ItemType>(words[2]), int.Parse(words[3]));
-                if (words.Length > 5 && words[4] == "=") ObjectDB.instance.AddRecipe(words[0], words.Skip(5).ToArray());
+                if (words.Length > 7 && words[4] == "food")
+                {
+                    ItemDrop.ItemData.SharedData shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+                    shared.m_food = float.Parse(words[5], CultureInfo.InvariantCulture);
+                    shared.m_foodStamina = float.Parse(words[6], CultureInfo.InvariantCulture);
+                    shared.m_foodEitr = float.Parse(words[7], CultureInfo.InvariantCulture);
+                }
+                int recipe = Array.IndexOf(words, "=");
+                if (recipe > 3) ObjectDB.instance.AddRecipe(words[0], words.Skip(recipe + 1).ToArray());
             }
         }
     }
