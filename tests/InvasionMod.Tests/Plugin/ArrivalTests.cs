@@ -53,10 +53,8 @@ namespace InvasionMod.Tests.Plugin
         public void TheGateCapsSkillsFoodAndPowersAndRefusesGearAboveItComingIn()
         {
             int hud = MessageHud.m_shown.Count, sent = ZRoutedRpc.m_sent.Count;
-            ItemDrop.ItemData.SharedData pudding = ObjectDB.instance.GetItemPrefab("BloodPudding").GetComponent<ItemDrop>().m_itemData.m_shared;
             try
             {
-                pudding.m_food = 30f;
                 Steps.ArriveAsInvader(1, () =>
                 {
                     Player.m_localPlayer.GetSkills().RaiseSkill(Skills.SkillType.Swords, 50f);
@@ -82,7 +80,6 @@ namespace InvasionMod.Tests.Plugin
             }
             finally
             {
-                pudding.m_food = 0f;
                 Steps.EndVisit();
             }
         }
