@@ -48,6 +48,7 @@ namespace InvasionMod.Example
             Add("handshake", "yes|no", "client: the server answers, asking the password or not", true, a => { Client(); GameStandIn.ServerAnswersHandshake(Bool(Need(a, 0, "yes|no"))); });
             Add("accept", "UID NAME WORLD [SEED]", "client: the server accepts (host uid, name, world)", false, Accept);
             Add("drop", "STATUS", "client: the server drops the connection (Kicked, Password...)", false, a => { Client(); GameStandIn.ServerDrops(Status(Need(a, 0, "STATUS"))); Start.Frames(2); });
+            Add("badlink", "on|off", "client: the link to the server turns bad (or good again)", true, a => { Client(); Net().m_badConnection = Bool(Need(a, 0, "on|off")); });
             Add("join", "UID NAME [PASSWORD]", "server: a peer connects with that password", true, Join);
             Add("appear", "UID [NAME] [X Z]", "a peer's character appears (near the player)", true, Appear);
             Add("leave", "UID", "a peer leaves (ZNet.Disconnect)", true, a => { ZNetPeer p = Peer(a); Net().Disconnect(p); });
@@ -60,6 +61,7 @@ namespace InvasionMod.Example
             Add("move", "PREFAB [N]", "the player moves an item from a chest into his inventory", true, Move);
             Add("give", "PREFAB [N]", "the game adds an item to the inventory (as crafting does)", true, a => Say(Me().GetInventory().AddItem(Item(a).name, Int(a, 1, 1), 1, 0, 0L, "", false, false) != null, "added", "no room"));
             Add("equip", "PREFAB", "the player equips an item of his inventory", true, a => Say(Me().EquipItem(Carried(a)), "equipped", "not equipped"));
+            Add("wear", "UID PREFAB", "a peer's character takes and equips an item", true, a => Say(Actor(Need(a, 0, "UID")) is Humanoid h && h.EquipItem(h.GetInventory().AddItem(Item(a.Skip(1).ToArray()).name, 1, 1, 0, 0L, "", false, false)), "worn", "not worn"));
             Add("learn", "PREFAB", "the player learns an item (Player.AddKnownItem)", true, a => Me().AddKnownItem(Item(a).GetComponent<ItemDrop>().m_itemData.Clone()));
             Add("skill", "SKILL [LEVELS]", "raises a skill (Swords, Axes, Run...) by LEVELS (1)", true, a => Me().GetSkills().RaiseSkill(Enum.Parse<Skills.SkillType>(Need(a, 0, "SKILL"), true), Float(a, 1, 1f)));
             Add("eat", "PREFAB", "the player eats a food of his inventory", true, a => Say(Me().EatFood(Carried(a)), "eaten", "not eaten"));
