@@ -1,4 +1,5 @@
 using InvasionMod.Composition;
+using InvasionMod.Infrastructure.Net;
 using UnityEngine;
 using Xunit;
 
@@ -8,7 +9,7 @@ namespace InvasionMod.Tests.Plugin
     [Collection(PluginCollection.Name)]
     public sealed class HostSideTests
     {
-        private const long Ulf = 5001L, Bjorn = 5002L;
+        private const long Ulf = 5001L, Bjorn = 5002L, Eirik = 5003L;
 
         [Fact]
         public void AnInvaderWhoReportsInTimeIsWelcomedAndTheInvasionHoldsPvpAndTheHostsPositionOn()
@@ -67,7 +68,7 @@ namespace InvasionMod.Tests.Plugin
         }
 
         [Fact]
-        public void AVisitorWithOtherModsIsExpelledAndAnInvadersGearAboveTheTierIsReported()
+        public void AVisitorWithOtherModsOrAnUnreadableReportIsExpelledAndAnInvadersGearAboveTheTierIsReported()
         {
             int sent = ZRoutedRpc.m_sent.Count, hud = MessageHud.m_shown.Count;
             try
@@ -76,6 +77,8 @@ namespace InvasionMod.Tests.Plugin
                 Steps.OpenWorld();
                 Steps.PeerJoins(Ulf, "Ulf");
                 Steps.PeerReports(Ulf, 0, 0, mods: "deadbeef");
+                Steps.PeerJoins(Eirik, "Eirik");
+                ZRoutedRpc.instance.Deliver(Eirik, InvasionModNet.RpcVisitorReport, new ZPackage());
                 Player bjorn = Steps.PeerJoins(Bjorn, "Bjorn");
                 Steps.PeerInvades(Bjorn, 0);
                 Steps.PeerReports(Bjorn, 0, 0);
@@ -83,6 +86,7 @@ namespace InvasionMod.Tests.Plugin
                 Steps.Wait(10f);
 
                 Assert.Contains(Steps.SentSince(sent), c => c.StartsWith("to " + Ulf + ": InvasionMod_Expelled(you have other mods loaded"));
+                Assert.Contains("to " + Eirik + ": InvasionMod_Expelled(your mod did not send the cap confirmation to the host)", Steps.SentSince(sent));
                 Assert.DoesNotContain(Steps.SentSince(sent), c => c.StartsWith("to " + Bjorn + ": InvasionMod_Expelled"));
                 Assert.Contains("Center: 'Bjorn' has gear above the cap (Meadows): $item_sword_iron (right hand)", Steps.HudSince(hud));
             }
