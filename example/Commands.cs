@@ -44,7 +44,7 @@ namespace InvasionMod.Example
             Add("type", "TEXT", "types TEXT into the visible input field and submits it", true, Type);
             Add("set", "KEY VALUE", "sets a setting through its config entry (saved to the .cfg)", true, Set);
             Add("host", "WORLD [SEED]", "starts a world as its host from the start menu", false, Host);
-            Add("logout", "", "leaves the world for the start menu (Game.Logout)", false, a => { InWorld(); global::Game.instance.Logout(); Start.Frames(5); });
+            Add("logout", "", "leaves the world for the start menu (Game.Logout)", false, a => { InWorld(); global::Game.instance.Logout(); Start.Frames(5); Say(FejdStartup.instance != null, "at the start menu", "not at the start menu"); });
             Add("handshake", "yes|no", "client: the server answers, asking the password or not", true, a => { Client(); GameStandIn.ServerAnswersHandshake(Bool(Need(a, 0, "yes|no"))); });
             Add("accept", "UID NAME WORLD [SEED]", "client: the server accepts (host uid, name, world)", false, Accept);
             Add("drop", "STATUS", "client: the server drops the connection (Kicked, Password...)", false, a => { Client(); GameStandIn.ServerDrops(Status(Need(a, 0, "STATUS"))); Start.Frames(2); });
@@ -74,11 +74,19 @@ namespace InvasionMod.Example
             Add("lobbies", "", "prints the lobbies of the shared lobby folder", false, a => Lobbies());
             Add("log", "", "prints the log lines since the last print", false, a => _log = Print(Jotunn.Logger.Lines, "", _log));
             Add("player", "", "prints the player: inventory, equipment, skills, PvP...", false, a => PrintPlayer());
-            Add("stash", "", "prints the stash file's items", false, a => { Out.WriteLine(ModServices.Stash.Location); Print(ModServices.Stash.Load().Select(i => "  " + i.Name + " x" + i.Stack + " q" + i.Quality).ToList(), "", 0); });
+            Add("stash", "", "prints the stash file's items", false, a => { Out.WriteLine(ModServices.Stash.Location + ": " + ModServices.Stash.Count + " item(s)"); Print(ModServices.Stash.Load().Select(i => "  " + i.Name + " x" + i.Stack + " q" + i.Quality).ToList(), "", 0); });
             Add("telemetry", "", "prints the telemetry store's new documents", false, a => _telemetry = Print(File.Exists(TelemetryBackend.TelemetryService.StorePath) ? File.ReadAllLines(TelemetryBackend.TelemetryService.StorePath) : new string[0], "", _telemetry));
             Add("sounds", "", "prints the sounds played since the last print", false, a => _sounds = Print(EngineLoop.Played.Select(c => c.name + " (" + c.length.ToString("0.00", Inv) + " s)").ToList(), "sound ", _sounds));
             Add("state", "", "prints an overview: scene, peers, player, the mod's state", false, a => State());
-            Add("quit", "", "destroys the plugin's GameObject (OnDestroy: UnpatchSelf) and ends", false, a => UnityEngine.Object.Destroy(Start.Plugin.gameObject));
+            Add("quit", "", "destroys the plugin's GameObject (OnDestroy: UnpatchSelf) and ends", false, a => Quit());
+        }
+
+        private static string PluginGuid => ((BepInPlugin)Attribute.GetCustomAttribute(Start.Plugin.GetType(), typeof(BepInPlugin))).GUID;
+
+        private static void Quit()
+        {
+            UnityEngine.Object.Destroy(Start.Plugin.gameObject);
+            Say(!HarmonyLib.Harmony.HasAnyPatches(PluginGuid), "the plugin is destroyed and its patches removed", "the plugin is destroyed but its patches stay");
         }
 
         private static void Add(string name, string args, string help, bool acts, Action<string[]> run) => Table.Add((name, args, help, acts, run));
@@ -228,7 +236,7 @@ namespace InvasionMod.Example
         private static void Set(string[] a)
         {
             string wanted = Need(a, 0, "KEY"), text = string.Join(" ", a.Skip(1));
-            string file = Path.Combine(Paths.ConfigPath, ((BepInPlugin)Attribute.GetCustomAttribute(Start.Plugin.GetType(), typeof(BepInPlugin))).GUID + ".cfg");
+            string file = Path.Combine(Paths.ConfigPath, PluginGuid + ".cfg");
             string section = "", typeName = "";
             foreach (string line in File.ReadAllLines(file).Select(l => l.Trim()))
             {
