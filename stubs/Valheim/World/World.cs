@@ -11,7 +11,7 @@ public class World
     public string m_seedName;
 
     /// <summary>The world's global keys (bosses defeated, modifiers), saved with it.</summary>
-    internal readonly HashSet<string> m_globalKeys = new HashSet<string>();
+    internal HashSet<string> m_globalKeys = new HashSet<string>();
 
     public World(string name, string seed)
     {
@@ -20,20 +20,23 @@ public class World
     }
 
     public override string ToString() => m_name;
+
+    /// <summary>Stand-in only: the world as read from its save, a new object at each read, as the game reads it.</summary>
+    internal World Read() => new World(m_name, m_seedName) { m_globalKeys = m_globalKeys };
 }
 
 public static class SaveSystem
 {
     private static readonly List<World> s_worlds = new List<World>();
 
-    public static List<World> GetWorldList() => s_worlds;
+    public static List<World> GetWorldList() => s_worlds.Select(w => w.Read()).ToList();
 
     /// <summary>Stand-in only: the saved world of that name, made if there is none.</summary>
     public static World AddWorld(string name, string seed)
     {
         World world = s_worlds.FirstOrDefault(w => w.m_name == name);
         if (world == null) s_worlds.Add(world = new World(name, seed));
-        return world;
+        return world.Read();
     }
 }
 
