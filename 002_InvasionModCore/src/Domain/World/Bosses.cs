@@ -41,7 +41,8 @@ namespace InvasionMod.Core.Domain.World
         /// <summary>
         /// Each boss opens the next biome: Eikthyr the Black Forest's metals, the Elder the Swamp,
         /// Bonemass the Mountain, Moder the Plains, Yagluth the Mistlands, the Queen the Ashlands,
-        /// the Fader the Deep North.
+        /// the Fader the Deep North. The game keeps a key for the first five; the Queen and the Fader
+        /// are known by the mod's own key alone.
         /// </summary>
         public static BossTable CreateDefault()
         {
@@ -52,8 +53,8 @@ namespace InvasionMod.Core.Domain.World
                 new BossProgress("Bonemass", 3, "defeated_bonemass"),
                 new BossProgress("Dragon", 4, "defeated_dragon"),
                 new BossProgress("GoblinKing", 5, "defeated_goblinking"),
-                new BossProgress("SeekerQueen", 6, "defeated_queen"),
-                new BossProgress("Fader", 7, "defeated_fader"),
+                new BossProgress("SeekerQueen", 6, null),
+                new BossProgress("Fader", 7, null),
             });
         }
 
