@@ -1,4 +1,6 @@
 using System.Linq;
+using InvasionMod.Composition;
+using InvasionMod.Core.Domain.Covenants;
 using InvasionMod.Example;
 using UnityEngine;
 using UnityEngine.UI;
@@ -33,6 +35,42 @@ namespace InvasionMod.Tests.Plugin
             Start.Frames(1);
             EngineLoop.Press(KeyCode.E);
             Start.Frames(1);
+        }
+    
+        /// <summary>Opens the hosted world to invasions through the search panel's button.</summary>
+        public static void OpenWorld()
+        {
+            EngineLoop.Press(ModServices.Settings.SearchKey);
+            Start.Frames(1);
+            Click("Allow invasion");
+            EngineLoop.Press(ModServices.Settings.SearchKey);
+            Start.Frames(1);
+        }
+
+        /// <summary>
+        /// Peer <paramref name="uid"/> joins the hosted world as an invader: his character, tagged
+        /// by his own side (invader, arrival time, pact badge), then his pact and his arrival.
+        /// </summary>
+        public static Player InvaderArrives(long uid, string name, CovenantBadge badge)
+        {
+            GameStandIn.PeerConnects(uid, name, ModServices.Settings.WorldPassword);
+            Player invader = GameStandIn.SpawnRemotePlayer(uid, name, new Vector3(5f, 40f, 5f));
+            ZDO zdo = invader.m_nview.GetZDO();
+            zdo.Set("InvasionMod_Invader", true);
+            zdo.Set("InvasionMod_InvaderAt", (long)ZNet.instance.GetTimeSeconds());
+            zdo.Set("InvasionMod_PactBadge", badge.Code);
+            ZRoutedRpc.instance.Deliver(uid, "InvasionMod_InvaderPact", badge.Code);
+            ZRoutedRpc.instance.Deliver(uid, "InvasionMod_InvaderArrived2", 0);
+            Start.Frames(2);
+            return invader;
+        }
+
+        /// <summary>Drops the local character's pact, tokens and waits, so the next test starts with none.</summary>
+        public static void ForgetPact()
+        {
+            if (Player.m_localPlayer == null) return;
+            foreach (string key in Player.m_localPlayer.m_customData.Keys.Where(k => k.StartsWith("InvasionMod_Pact")).ToList())
+                Player.m_localPlayer.m_customData.Remove(key);
         }
     }
 }
