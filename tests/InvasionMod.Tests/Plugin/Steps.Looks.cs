@@ -65,6 +65,13 @@ namespace InvasionMod.Tests.Plugin
             return invader;
         }
 
+        /// <summary>Sets a setting as the config file would, through its entry.</summary>
+        public static void Setting<T>(string section, string key, T value) =>
+            Start.Plugin.Config.Bind(section, key, value).Value = value;
+
+        /// <summary>The live objects named <paramref name="name"/>.</summary>
+        public static GameObject[] Named(string name) => EngineLoop.Objects.Where(o => o.name == name).ToArray();
+
         /// <summary>Drops the local character's pact, tokens and waits, so the next test starts with none.</summary>
         public static void ForgetPact()
         {
