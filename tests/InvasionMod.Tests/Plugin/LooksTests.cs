@@ -20,7 +20,7 @@ namespace InvasionMod.Tests.Plugin
                 Player defender = GameStandIn.SpawnRemotePlayer(701, "Sigrid", new Vector3(3f, 40f, 3f));
                 defender.m_nview.GetZDO().Set("InvasionMod_PactBadge", new CovenantBadge(Covenant.Blue, 0).Code);
                 Player invader = Steps.InvaderArrives(702, "Ragnar", new CovenantBadge(Covenant.Red, 2));
-                Start.Frames(250);
+                Start.Frames(30);
 
                 EnemyHud.HudData hud = EnemyHud.instance.m_huds[invader];
                 Assert.Equal(Color.red, hud.m_name.color);
@@ -31,11 +31,12 @@ namespace InvasionMod.Tests.Plugin
                 Assert.NotNull(aura.Find("senal").GetComponent<ParticleSystem>());
                 Assert.Single(Steps.Named("invasionmod_llegada"));
                 Assert.False(Steps.Named("aoe(Clone)").Single().GetComponent<Aoe>().m_hitCharacters);
+                Assert.Equal("cuerno", EngineLoop.Played.Last().name);
+                Start.Frames(300);
                 Assert.True(Steps.Named("invasionmod_cielo").Single().activeInHierarchy);
                 Assert.Equal("combat", MusicMan.instance.m_triggeredMusic);
                 EnvSetup sky = EnvMan.instance.m_currentEnv;
                 Assert.True(sky.m_isWet && sky.m_fogColorDay.r > 2f * sky.m_fogColorDay.g);
-                Assert.Equal("cuerno", EngineLoop.Played.Last().name);
 
                 GameStandIn.Hit(Player.m_localPlayer, null, 10000f);
                 Start.Frames(1);
