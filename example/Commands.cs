@@ -52,6 +52,7 @@ namespace InvasionMod.Example
             Add("appear", "UID [NAME] [X Z]", "a peer's character appears (near the player)", true, Appear);
             Add("leave", "UID", "a peer leaves (ZNet.Disconnect)", true, a => { ZNetPeer p = Peer(a); Net().Disconnect(p); });
             Add("rpc", "UID METHOD [ARGS]", "a routed call arrives from peer UID (see README for ARGS)", true, Rpc);
+            Add("zdo", "UID KEY VALUE", "sets a key of peer UID's character data, as his own game does (b:, i:, l:)", true, a => ((Player)Actor(Need(a, 0, "UID"))).m_nview.GetZDO().Set(Need(a, 1, "KEY"), (dynamic)Value(Need(a, 2, "VALUE"))));
             Add("hit", "VICTIM ATTACKER DAMAGE", "a hit: me, a peer uid, a creature name, or world", true, a => GameStandIn.Hit(Actor(Need(a, 0, "VICTIM")) ?? throw new Refused("no victim"), Actor(Need(a, 1, "ATTACKER")), Float(a, 2, 10f)));
             Add("die", "[KILLER]", "the local player dies, killed by KILLER (as for hit)", true, a => GameStandIn.Hit(Me(), Actor(a.Length > 0 ? a[0] : "world"), 100000f));
             Add("spawn", "PREFAB [boss]", "a creature appears near the player", true, a => Spawn(Need(a, 0, "PREFAB"), a.Length > 1));
