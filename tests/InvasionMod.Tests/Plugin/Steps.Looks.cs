@@ -18,14 +18,23 @@ namespace InvasionMod.Tests.Plugin
             EngineLoop.Objects.Where(o => o.activeInHierarchy).Select(o => o.GetComponent<Text>())
                 .Where(t => t != null).Select(t => t.text).ToArray();
 
+        /// <summary>The <paramref name="nth"/> shown button labelled <paramref name="label"/>.</summary>
+        public static Button Button(string label, int nth = 0) =>
+            EngineLoop.Objects.Where(o => o.activeInHierarchy && o.GetComponent<Button>() != null)
+                .Where(o => o.GetComponentInChildren<Text>()?.text == label)
+                .ElementAt(nth).GetComponent<Button>();
+
         /// <summary>Clicks the <paramref name="nth"/> shown button labelled <paramref name="label"/>, then runs a frame.</summary>
         public static void Click(string label, int nth = 0)
         {
-            EngineLoop.Objects.Where(o => o.activeInHierarchy && o.GetComponent<Button>() != null)
-                .Where(o => o.GetComponentInChildren<Text>()?.text == label)
-                .ElementAt(nth).GetComponent<Button>().onClick.Invoke();
+            Button(label, nth).onClick.Invoke();
             Start.Frames(1);
         }
+
+        /// <summary>The telemetry backend's stored documents.</summary>
+        public static string[] Stored() =>
+            System.IO.File.Exists(TelemetryBackend.TelemetryService.StorePath)
+                ? System.IO.File.ReadAllLines(TelemetryBackend.TelemetryService.StorePath) : new string[0];
 
         /// <summary>Walks the local player to the start stones and presses the use key.</summary>
         public static void UseStones()
