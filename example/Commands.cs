@@ -57,6 +57,7 @@ namespace InvasionMod.Example
             Add("die", "[KILLER]", "the local player dies, killed by KILLER (as for hit)", true, a => GameStandIn.Hit(Me(), Actor(a.Length > 0 ? a[0] : "world"), 100000f));
             Add("spawn", "PREFAB [boss]", "a creature appears near the player", true, a => Spawn(Need(a, 0, "PREFAB"), a.Length > 1));
             Add("boss", "PREFAB", "a boss appears and the local player kills it", true, a => GameStandIn.Hit(Spawn(Need(a, 0, "PREFAB"), true), Me(), 100000f));
+            Add("destroy", "NAME", "a creature's object is destroyed outside the game (as another mod might)", true, a => UnityEngine.Object.DestroyImmediate(Actor(Need(a, 0, "NAME")).gameObject));
             Add("pickup", "PREFAB [N]", "the player picks up an item lying in the world", true, Pickup);
             Add("move", "PREFAB [N]", "the player moves an item from a chest into his inventory", true, Move);
             Add("give", "PREFAB [N]", "the game adds an item to the inventory (as crafting does)", true, a => Say(Me().GetInventory().AddItem(Item(a).name, Int(a, 1, 1), 1, 0, 0L, "", false, false) != null, "added", "no room"));
