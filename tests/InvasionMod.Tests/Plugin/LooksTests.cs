@@ -18,7 +18,7 @@ namespace InvasionMod.Tests.Plugin
                 Steps.OpenWorld();
                 GameStandIn.PeerConnects(701, "Sigrid", Composition.ModServices.Settings.WorldPassword);
                 Player defender = GameStandIn.SpawnRemotePlayer(701, "Sigrid", new Vector3(3f, 40f, 3f));
-                defender.m_nview.GetZDO().Set("InvasionMod_PactBadge", new CovenantBadge(Covenant.Blue, 0).Code);
+                defender.m_nview.GetZDO().Set("InvasionMod_PactBadge", new CovenantBadge(Covenant.Blue, 1).Code);
                 Player invader = Steps.InvaderArrives(702, "Ragnar", new CovenantBadge(Covenant.Red, 2));
                 Start.Frames(30);
 
@@ -26,6 +26,7 @@ namespace InvasionMod.Tests.Plugin
                 Assert.Equal(Color.red, hud.m_name.color);
                 Assert.Equal(Color.red, hud.m_healthSlow.m_color);
                 Assert.Equal(new Color(0.35f, 0.65f, 1f, 1f), EnemyHud.instance.m_huds[defender].m_name.color);
+                Assert.NotNull(defender.transform.Find("invasionmod_pacto_1"));
                 Transform aura = invader.transform.Find("invasionmod_aura");
                 Assert.Equal(new Color(1f, 0.12f, 0.08f, 1f), aura.GetComponentInChildren<Light>().color);
                 Assert.NotNull(aura.Find("senal").GetComponent<ParticleSystem>());
