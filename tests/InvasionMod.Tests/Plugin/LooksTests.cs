@@ -54,9 +54,7 @@ namespace InvasionMod.Tests.Plugin
         {
             try
             {
-                Steps.HostWorld("Looks2");
-                Steps.OpenWorld();
-                Steps.InvaderArrives(703, "Ulf", CovenantBadge.None);
+                Steps.HostInvaded("Looks2", 703, "Ulf", CovenantBadge.None);
                 Start.Frames(30);
                 Steps.Setting("Visuals", "InvadedWorld", false);
                 Start.Frames(300);

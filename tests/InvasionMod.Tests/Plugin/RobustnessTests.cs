@@ -44,9 +44,7 @@ namespace InvasionMod.Tests.Plugin
         {
             try
             {
-                Steps.HostWorld("Robust2");
-                Steps.OpenWorld();
-                Steps.InvaderArrives(801, "Bjorn", CovenantBadge.None);
+                Steps.HostInvaded("Robust2", 801, "Bjorn", CovenantBadge.None);
                 Assert.True(ModServices.StatusProvider.InvasionActive);
                 int from = Jotunn.Logger.Lines.Count;
                 Assert.NotNull(GameStandIn.PeerConnects(801, "Bjorn", ModServices.Settings.WorldPassword));

@@ -81,6 +81,14 @@ namespace InvasionMod.Tests.Plugin
         /// <summary>The live objects named <paramref name="name"/>.</summary>
         public static GameObject[] Named(string name) => EngineLoop.Objects.Where(o => o.name == name).ToArray();
 
+        /// <summary>Hosts <paramref name="world"/>, opens it, and peer <paramref name="uid"/> invades it.</summary>
+        public static Player HostInvaded(string world, long uid, string name, CovenantBadge badge)
+        {
+            HostWorld(world);
+            OpenWorld();
+            return InvaderArrives(uid, name, badge);
+        }
+
         /// <summary>Drops the local character's pact, tokens and waits, so the next test starts with none.</summary>
         public static void ForgetPact()
         {
