@@ -110,9 +110,10 @@ public static class GameStandIn
         return hit;
     }
 
-    /// <summary>A creature of the prefab <paramref name="prefabName"/> (such as a boss) appears, owned here.</summary>
+    /// <summary>A creature of the prefab <paramref name="prefabName"/> (such as a boss), one of the scene's prefabs, appears, owned here.</summary>
     public static Character SpawnCreature(string prefabName, Vector3 position, bool boss)
     {
+        if (ZNetScene.instance.GetPrefab(Utils.StableHash(prefabName)) == null) ZNetScene.instance.m_prefabs.Add(Prefab(prefabName));
         GameObject go = WorldObject(prefabName, position);
         go.AddComponent<ZNetView>();
         Character creature = go.AddComponent<Character>();
