@@ -27,7 +27,7 @@ namespace InvasionMod.Tests.Plugin
                 Assert.False(ZNetScene.instance.m_instances.ContainsKey(zdo));
                 Object.DestroyImmediate(GameStandIn.SpawnCreature("Neck", Vector3.zero, false).gameObject);
                 Start.Frames(2);
-                Assert.Equal(1, Jotunn.Logger.Lines.Skip(from).Count(l => l.Contains(Healed)));
+                Assert.Single(Jotunn.Logger.Lines.Skip(from), l => l.Contains(Healed + " (Boar)"));
                 Assert.Single(ZNetScene.instance.m_instances);
 
                 Start.Frames(60 * 60);
