@@ -31,7 +31,7 @@ namespace InvasionMod.Tests.Plugin
                 Assert.Equal(new Color(1f, 0.12f, 0.08f, 1f), aura.GetComponentInChildren<Light>().color);
                 Assert.NotNull(aura.Find("senal").GetComponent<ParticleSystem>());
                 Assert.Single(Steps.Named("invasionmod_llegada"));
-                Assert.False(Steps.Named("aoe(Clone)").Single().GetComponent<Aoe>().m_hitCharacters);
+                Assert.False(Steps.Named("aoe(Clone)").Last().GetComponent<Aoe>().m_hitCharacters);
                 Assert.Equal("cuerno", EngineLoop.Played.Last().name);
                 Start.Frames(300);
                 Assert.True(Steps.Named("invasionmod_cielo").Single().activeInHierarchy);

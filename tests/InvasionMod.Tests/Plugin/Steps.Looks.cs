@@ -18,19 +18,6 @@ namespace InvasionMod.Tests.Plugin
             EngineLoop.Objects.Where(o => o.activeInHierarchy).Select(o => o.GetComponent<Text>())
                 .Where(t => t != null).Select(t => t.text).ToArray();
 
-        /// <summary>The <paramref name="nth"/> shown button labelled <paramref name="label"/>.</summary>
-        public static Button Button(string label, int nth = 0) =>
-            EngineLoop.Objects.Where(o => o.activeInHierarchy && o.GetComponent<Button>() != null)
-                .Where(o => o.GetComponentInChildren<Text>()?.text == label)
-                .ElementAt(nth).GetComponent<Button>();
-
-        /// <summary>Clicks the <paramref name="nth"/> shown button labelled <paramref name="label"/>, then runs a frame.</summary>
-        public static void Click(string label, int nth = 0)
-        {
-            Button(label, nth).onClick.Invoke();
-            Start.Frames(1);
-        }
-
         /// <summary>The telemetry backend's stored documents.</summary>
         public static string[] Stored() =>
             System.IO.File.Exists(TelemetryBackend.TelemetryService.StorePath)
@@ -43,16 +30,6 @@ namespace InvasionMod.Tests.Plugin
             Player.m_localPlayer.transform.position = stones;
             Start.Frames(1);
             EngineLoop.Press(KeyCode.E);
-            Start.Frames(1);
-        }
-    
-        /// <summary>Opens the hosted world to invasions through the search panel's button.</summary>
-        public static void OpenWorld()
-        {
-            EngineLoop.Press(ModServices.Settings.SearchKey);
-            Start.Frames(1);
-            Click("Allow invasion");
-            EngineLoop.Press(ModServices.Settings.SearchKey);
             Start.Frames(1);
         }
 

@@ -89,23 +89,6 @@ namespace InvasionMod.Tests.Plugin
         /// <summary>A routed call from the foreign host's mod.</summary>
         public static void HostSends(string rpc, params object[] args) => ZRoutedRpc.instance.Deliver(HostUid, rpc, args);
 
-        /// <summary>As host: opens the world to invasions with the search panel's button.</summary>
-        public static void OpenWorld()
-        {
-            EngineLoop.Press(ModServices.Settings.SearchKey);
-            Start.Frames(1);
-            Click("Allow invasion");
-            EngineLoop.Press(ModServices.Settings.SearchKey);
-            Start.Frames(1);
-        }
-
-        /// <summary>Clicks the shown button with this label.</summary>
-        public static void Click(string label)
-        {
-            EngineLoop.Objects.First(o => o.activeInHierarchy && o.GetComponent<Button>() != null &&
-                o.GetComponentsInChildren<Text>().Any(t => t.text == label)).GetComponent<Button>().onClick.Invoke();
-        }
-
         /// <summary>As host: a peer joins with the world's password and his character appears.</summary>
         public static Player PeerJoins(long uid, string name)
         {

@@ -1,4 +1,8 @@
+using System.Linq;
+using InvasionMod.Composition;
 using InvasionMod.Example;
+using UnityEngine;
+using UnityEngine.UI;
 
 namespace InvasionMod.Tests.Plugin
 {
@@ -18,6 +22,29 @@ namespace InvasionMod.Tests.Plugin
         {
             if (Game.instance != null) Game.instance.Logout();
             Start.Frames(5);
+        }
+
+        /// <summary>The <paramref name="nth"/> shown button labelled <paramref name="label"/>.</summary>
+        public static Button Button(string label, int nth = 0) =>
+            EngineLoop.Objects.Where(o => o.activeInHierarchy && o.GetComponent<Button>() != null)
+                .Where(o => o.GetComponentInChildren<Text>()?.text == label)
+                .ElementAt(nth).GetComponent<Button>();
+
+        /// <summary>Clicks the <paramref name="nth"/> shown button labelled <paramref name="label"/>, then runs a frame.</summary>
+        public static void Click(string label, int nth = 0)
+        {
+            Button(label, nth).onClick.Invoke();
+            Start.Frames(1);
+        }
+
+        /// <summary>Opens the hosted world to invasions through the search panel's button.</summary>
+        public static void OpenWorld()
+        {
+            EngineLoop.Press(ModServices.Settings.SearchKey);
+            Start.Frames(1);
+            Click("Allow invasion");
+            EngineLoop.Press(ModServices.Settings.SearchKey);
+            Start.Frames(1);
         }
     }
 }
