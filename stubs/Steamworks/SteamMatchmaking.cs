@@ -55,6 +55,20 @@ namespace Steamworks
             return SteamAPI.Answer(new LobbyCreated_t { m_eResult = EResult.k_EResultOK, m_ulSteamIDLobby = id });
         }
 
+        /// <summary>
+        /// Stand-in only: another Steam user of this machine (another process) opens a public lobby
+        /// for his world, with himself as its game server; it goes as this process's lobbies go.
+        /// </summary>
+        public static CSteamID CreateLobbyOf(CSteamID owner, string ownerName, IDictionary<string, string> data)
+        {
+            ulong id = 109775240000000000UL + (ulong)Ids.Next(1, int.MaxValue);
+            var lobby = new Lobby { Type = ELobbyType.k_ELobbyTypePublic, Owner = owner.m_SteamID, OwnerName = ownerName, Server = owner.m_SteamID };
+            foreach (var pair in data) lobby.Data[pair.Key] = pair.Value;
+            Save(id, lobby);
+            Owned.Add(id);
+            return new CSteamID(id);
+        }
+
         /// <summary>Leaving a lobby one owns removes it from the folder.</summary>
         public static void LeaveLobby(CSteamID steamIDLobby)
         {
