@@ -1,0 +1,114 @@
+using System.Linq;
+using InvasionMod.Composition;
+using InvasionMod.Example;
+using Steamworks;
+using UnityEngine;
+using Xunit;
+
+namespace InvasionMod.Tests.Plugin
+{
+    [Collection(PluginCollection.Name)]
+    public sealed class JoinTests
+    {
+        [Fact]
+        public void JoiningAListedWorldShowsTheTripAndAnswersTheServerWithItsPassword()
+        {
+            CSteamID lobby = Steps.OtherWorld("Asgard");
+            try
+            {
+                Steps.HostWorld("Traveller");
+                Steps.Press(KeyCode.F7);
+                Steps.Search();
+                ModServices.JoinWorld.Execute(0);
+                Start.Frames(1);
+                Assert.Contains("Invading", Steps.Shown());
+                Assert.Contains("Center: Trying to invade Asgard...", MessageHud.m_shown);
+
+                Steps.Arrive("Asgard");
+                Assert.EndsWith(", secret1)", ZRpc.m_sent.Last(l => l.Contains("PeerInfo(")));
+                Assert.True(ModServices.Visit.IsInvader);
+            }
+            finally
+            {
+                SteamMatchmaking.LeaveLobby(lobby);
+                Steps.LeaveWorld();
+            }
+        }
+
+        [Fact]
+        public void EscapeCancelsATripWhileTheHostIsNotAnswering()
+        {
+            CSteamID lobby = Steps.OtherWorld("Vanaheim");
+            try
+            {
+                Steps.HostWorld("Waiter");
+                Steps.Press(KeyCode.F7);
+                Steps.Search();
+                SteamMatchmaking.LeaveLobby(lobby);
+                ModServices.JoinWorld.Execute(0);
+                Start.Frames(2);
+                Assert.Contains("Waiting for the host to open the world... (10s)", Steps.Shown());
+
+                Steps.Press(KeyCode.Escape);
+                Assert.False(ModServices.Travel.Pending);
+                Assert.Equal("Center: Trip cancelled.", Steps.Hud());
+                Assert.NotNull(ZNet.GetWorldIfIsHost());
+            }
+            finally
+            {
+                Steps.LeaveWorld();
+            }
+        }
+
+        [Fact]
+        public void AnotherNetworkVersionIsRefusedBeforeLeavingHome()
+        {
+            CSteamID lobby = Steps.OtherWorld("Helheim", network: global::Version.m_networkVersion - 1);
+            try
+            {
+                Steps.HostWorld("Stayer");
+                Steps.Press(KeyCode.F7);
+                Steps.Search();
+                ModServices.JoinWorld.Execute(0);
+                Start.Frames(2);
+                Assert.StartsWith("Center: Could not join Helheim. Cannot join: the host has an older version of the game.", Steps.Hud());
+                Assert.Contains("Could not join", Steps.Shown());
+                Assert.NotNull(ZNet.GetWorldIfIsHost());
+            }
+            finally
+            {
+                SteamMatchmaking.LeaveLobby(lobby);
+                Steps.LeaveWorld();
+            }
+        }
+
+        [Fact]
+        public void WithoutAPublishedPasswordTheGameAsksForItAndARefusalSaysWhy()
+        {
+            CSteamID lobby = Steps.OtherWorld("Svartalfheim", password: string.Empty);
+            try
+            {
+                Steps.HostWorld("Asker");
+                Steps.Press(KeyCode.F7);
+                Steps.Search();
+                ModServices.JoinWorld.Execute(0);
+                Steps.Until(() => ZNet.instance != null && !ZNet.instance.IsServer());
+                GameStandIn.ServerAnswersHandshake(true);
+                Start.Frames(1);
+                Assert.True(ZNet.IsPasswordDialogShowing());
+
+                GameStandIn.ServerDrops(ZNet.ConnectionStatus.ErrorPassword);
+                Start.Frames(1);
+                Assert.Equal("$error_password", FejdStartup.instance.m_connectionFailedError.text);
+                Steps.Until(() => !ModServices.Travel.Pending, 40f);
+                Start.Frames(1);
+                Assert.Contains("The loading did not finish. The trip was cancelled.", Steps.Shown());
+            }
+            finally
+            {
+                SteamMatchmaking.LeaveLobby(lobby);
+                Steps.LeaveWorld();
+            }
+        }
+    }
+}
