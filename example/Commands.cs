@@ -67,6 +67,7 @@ namespace InvasionMod.Example
             Add("usepower", "", "uses the guardian power", true, a => Say(Me().StartGuardianPower(), "power used", "power not used"));
             Add("grave", "", "the player interacts with the newest tombstone", true, Grave);
             Add("goto", "stones|X Z", "moves the player (to the pact stones, or to X Z)", true, Goto);
+            Add("setkey", "KEY", "sets a global key of the world (a modifier: NoBuildCost...)", true, a => { InWorld(); ZoneSystem.instance.SetGlobalKey(Need(a, 0, "KEY")); });
             Add("pvp", "on|off", "the player sets his PvP flag", true, a => Me().SetPVP(Bool(Need(a, 0, "on|off"))));
             Add("hud", "", "prints every HUD message so far", false, a => Print(MessageHud.m_shown, "", 0));
             Add("ui", "", "prints the visible UI texts, by top-level object", false, a => Ui());
