@@ -14,6 +14,7 @@ namespace InvasionMod.Tests.Plugin
         public void JoiningAListedWorldShowsTheTripAndAnswersTheServerWithItsPassword()
         {
             CSteamID lobby = Steps.OtherWorld("Asgard");
+            string character = Steps.SelectCharacter("Traveller");
             try
             {
                 Steps.HostWorld("Traveller");
@@ -32,13 +33,15 @@ namespace InvasionMod.Tests.Plugin
             {
                 SteamMatchmaking.LeaveLobby(lobby);
                 Steps.LeaveWorld();
+                Steps.SelectCharacter(character);
             }
         }
 
         [Fact]
-        public void EscapeCancelsATripWhileTheHostIsNotAnswering()
+        public void TheTripBlocksThePanelAndEscapeCancelsItWhileTheHostIsNotAnswering()
         {
             CSteamID lobby = Steps.OtherWorld("Vanaheim");
+            string character = Steps.SelectCharacter("Traveller");
             try
             {
                 Steps.HostWorld("Waiter");
@@ -48,6 +51,9 @@ namespace InvasionMod.Tests.Plugin
                 ModServices.JoinWorld.Execute(0);
                 Start.Frames(2);
                 Assert.Contains("Waiting for the host to open the world... (10s)", Steps.Shown());
+                Steps.Press(KeyCode.F7);
+                Assert.Equal("Center: A trip to another world is already under way.", Steps.Hud());
+                Assert.False(ModServices.SearchPanel.IsOpen);
 
                 Steps.Press(KeyCode.Escape);
                 Assert.False(ModServices.Travel.Pending);
@@ -57,6 +63,7 @@ namespace InvasionMod.Tests.Plugin
             finally
             {
                 Steps.LeaveWorld();
+                Steps.SelectCharacter(character);
             }
         }
 
@@ -64,6 +71,7 @@ namespace InvasionMod.Tests.Plugin
         public void AnotherNetworkVersionIsRefusedBeforeLeavingHome()
         {
             CSteamID lobby = Steps.OtherWorld("Helheim", network: global::Version.m_networkVersion - 1);
+            string character = Steps.SelectCharacter("Traveller");
             try
             {
                 Steps.HostWorld("Stayer");
@@ -79,6 +87,7 @@ namespace InvasionMod.Tests.Plugin
             {
                 SteamMatchmaking.LeaveLobby(lobby);
                 Steps.LeaveWorld();
+                Steps.SelectCharacter(character);
             }
         }
 
@@ -86,6 +95,7 @@ namespace InvasionMod.Tests.Plugin
         public void WithoutAPublishedPasswordTheGameAsksForItAndARefusalSaysWhy()
         {
             CSteamID lobby = Steps.OtherWorld("Svartalfheim", password: string.Empty);
+            string character = Steps.SelectCharacter("Traveller");
             try
             {
                 Steps.HostWorld("Asker");
@@ -108,6 +118,7 @@ namespace InvasionMod.Tests.Plugin
             {
                 SteamMatchmaking.LeaveLobby(lobby);
                 Steps.LeaveWorld();
+                Steps.SelectCharacter(character);
             }
         }
     }

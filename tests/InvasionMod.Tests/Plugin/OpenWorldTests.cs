@@ -13,8 +13,7 @@ namespace InvasionMod.Tests.Plugin
         [Fact]
         public void TheOpenButtonPublishesTheLobbyDataAgainOnEachRiseAndClosingTakesItBack()
         {
-            string profile = Game.m_profileFilename;
-            Game.m_profileFilename = "Learner";
+            string character = Steps.SelectCharacter("Learner");
             try
             {
                 Steps.HostWorld("Opened");
@@ -38,7 +37,7 @@ namespace InvasionMod.Tests.Plugin
             finally
             {
                 Steps.LeaveWorld();
-                Game.m_profileFilename = profile;
+                Steps.SelectCharacter(character);
             }
         }
 

@@ -14,6 +14,7 @@ namespace InvasionMod.Tests.Plugin
         {
             CSteamID lobby = Steps.OtherWorld("Asgard", version: "0.8.0");
             CSteamID open = default;
+            string character = Steps.SelectCharacter("Raider");
             try
             {
                 Steps.HostWorld("Raider");
@@ -36,12 +37,14 @@ namespace InvasionMod.Tests.Plugin
                 SteamMatchmaking.LeaveLobby(lobby);
                 SteamMatchmaking.LeaveLobby(open);
                 Steps.LeaveWorld();
+                Steps.SelectCharacter(character);
             }
         }
 
         [Fact]
         public void ABlockStopsTheSearchOrRefusesItsStartAndPressingAgainStopsIt()
         {
+            string character = Steps.SelectCharacter("Raider");
             try
             {
                 Steps.HostWorld("Busy");
@@ -64,6 +67,7 @@ namespace InvasionMod.Tests.Plugin
             finally
             {
                 Steps.LeaveWorld();
+                Steps.SelectCharacter(character);
             }
         }
     }

@@ -20,6 +20,7 @@ namespace InvasionMod.Tests.Plugin
                 Steps.OtherWorld("Muspelheim", mods: "deadbeef"),
                 Steps.OtherWorld("Alfheim", creative: true),
             };
+            string character = Steps.SelectCharacter("Searcher");
             try
             {
                 Steps.HostWorld("Searcher");
@@ -41,12 +42,14 @@ namespace InvasionMod.Tests.Plugin
             {
                 foreach (CSteamID lobby in lobbies) SteamMatchmaking.LeaveLobby(lobby);
                 Steps.LeaveWorld();
+                Steps.SelectCharacter(character);
             }
         }
 
         [Fact]
         public void WithNoOtherLobbyTheSearchSaysNoLobbyAnsweredAndItsOwnWorldIsSkipped()
         {
+            string character = Steps.SelectCharacter("Searcher");
             try
             {
                 Steps.HostWorld("Lonely");
@@ -62,6 +65,7 @@ namespace InvasionMod.Tests.Plugin
             finally
             {
                 Steps.LeaveWorld();
+                Steps.SelectCharacter(character);
             }
         }
     }

@@ -14,6 +14,17 @@ namespace InvasionMod.Tests.Plugin
     {
         private static ulong s_otherOwner = 76561197999000000UL;
 
+        /// <summary>
+        /// Selects another character at the start menu (a new one the first time), so what he
+        /// learns stays his; gives the one selected before.
+        /// </summary>
+        public static string SelectCharacter(string profile)
+        {
+            string selected = Game.m_profileFilename;
+            Game.m_profileFilename = profile;
+            return selected;
+        }
+
         /// <summary>Presses a key for the next frame and runs it.</summary>
         public static void Press(KeyCode key)
         {
