@@ -19,7 +19,7 @@ namespace InvasionMod.Tests.Plugin
             {
                 Steps.HostWorld("Raider");
                 Steps.Press(KeyCode.F7);
-                Steps.Click("Invade random world");
+                Steps.ClickLabel("Invade random world");
                 Assert.Contains("Attempting to invade.\n0:00", Steps.Shown());
                 Assert.Contains("Stop searching", Steps.Shown());
 
@@ -49,18 +49,18 @@ namespace InvasionMod.Tests.Plugin
             {
                 Steps.HostWorld("Busy");
                 Steps.Press(KeyCode.F7);
-                Steps.Click("Invade random world");
-                Steps.Click("Stop searching");
+                Steps.ClickLabel("Invade random world");
+                Steps.ClickLabel("Stop searching");
                 Assert.False(ModServices.RandomInvasion.Waiting);
                 Assert.DoesNotContain("Attempting to invade.\n0:00", Steps.Shown());
 
-                Steps.Click("Invade random world");
+                Steps.ClickLabel("Invade random world");
                 GameStandIn.PeerConnects(99L, "Guest", "invasiones");
                 Start.Frames(1);
                 Assert.Equal("Center: Invasion search stopped: Other players are in your world: leaving it would close it for them.", Steps.Hud());
                 Assert.False(ModServices.RandomInvasion.Waiting);
 
-                Steps.Click("Invade random world");
+                Steps.ClickLabel("Invade random world");
                 Assert.False(ModServices.RandomInvasion.Waiting);
                 Assert.Contains("Other players are in your world: leaving it would close it for them.", Steps.Shown());
             }

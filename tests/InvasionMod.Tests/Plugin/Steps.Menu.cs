@@ -33,7 +33,7 @@ namespace InvasionMod.Tests.Plugin
         }
 
         /// <summary>Clicks the visible button with that label, then runs a frame.</summary>
-        public static void Click(string label)
+        public static void ClickLabel(string label)
         {
             EngineLoop.Objects.Where(go => go.activeInHierarchy).Select(go => go.GetComponent<Button>())
                 .Single(b => b != null && b.GetComponentInChildren<Text>()?.text == label).onClick.Invoke();
