@@ -17,11 +17,7 @@ namespace InvasionMod.Tests.Plugin
             string character = Steps.SelectCharacter("Traveller");
             try
             {
-                Steps.HostWorld("Traveller");
-                Steps.Press(KeyCode.F7);
-                Steps.Search();
-                ModServices.JoinWorld.Execute(0);
-                Start.Frames(1);
+                Steps.HostAndJoinListed("Traveller");
                 Assert.Contains("Invading", Steps.Shown());
                 Assert.Contains("Center: Trying to invade Asgard...", MessageHud.m_shown);
 
@@ -44,12 +40,8 @@ namespace InvasionMod.Tests.Plugin
             string character = Steps.SelectCharacter("Traveller");
             try
             {
-                Steps.HostWorld("Waiter");
-                Steps.Press(KeyCode.F7);
-                Steps.Search();
-                SteamMatchmaking.LeaveLobby(lobby);
-                ModServices.JoinWorld.Execute(0);
-                Start.Frames(2);
+                Steps.HostAndJoinListed("Waiter", () => SteamMatchmaking.LeaveLobby(lobby));
+                Start.Frames(1);
                 Assert.Contains("Waiting for the host to open the world... (10s)", Steps.Shown());
                 Steps.Press(KeyCode.F7);
                 Assert.Equal("Center: A trip to another world is already under way.", Steps.Hud());
@@ -74,11 +66,8 @@ namespace InvasionMod.Tests.Plugin
             string character = Steps.SelectCharacter("Traveller");
             try
             {
-                Steps.HostWorld("Stayer");
-                Steps.Press(KeyCode.F7);
-                Steps.Search();
-                ModServices.JoinWorld.Execute(0);
-                Start.Frames(2);
+                Steps.HostAndJoinListed("Stayer");
+                Start.Frames(1);
                 Assert.StartsWith("Center: Could not join Helheim. Cannot join: the host has an older version of the game.", Steps.Hud());
                 Assert.Contains("Could not join", Steps.Shown());
                 Assert.NotNull(ZNet.GetWorldIfIsHost());
@@ -98,10 +87,7 @@ namespace InvasionMod.Tests.Plugin
             string character = Steps.SelectCharacter("Traveller");
             try
             {
-                Steps.HostWorld("Asker");
-                Steps.Press(KeyCode.F7);
-                Steps.Search();
-                ModServices.JoinWorld.Execute(0);
+                Steps.HostAndJoinListed("Asker");
                 Steps.Until(() => ZNet.instance != null && !ZNet.instance.IsServer());
                 GameStandIn.ServerAnswersHandshake(true);
                 Start.Frames(1);

@@ -84,6 +84,20 @@ namespace InvasionMod.Tests.Plugin
             for (int i = 0; i < 120 && !ModServices.Search.Finished; i++) Start.Frames(1);
         }
 
+        /// <summary>
+        /// Starts a world as its host, searches from the panel and joins the first world listed,
+        /// as its row does (after <paramref name="beforeJoin"/>, if any).
+        /// </summary>
+        public static void HostAndJoinListed(string home, System.Action beforeJoin = null)
+        {
+            HostWorld(home);
+            Press(KeyCode.F7);
+            Search();
+            beforeJoin?.Invoke();
+            ModServices.JoinWorld.Execute(0);
+            Start.Frames(1);
+        }
+
         /// <summary>Runs frames until <paramref name="done"/>, at most <paramref name="seconds"/>.</summary>
         public static void Until(System.Func<bool> done, float seconds = 10f)
         {
