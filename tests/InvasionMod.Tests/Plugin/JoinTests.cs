@@ -88,7 +88,7 @@ namespace InvasionMod.Tests.Plugin
             try
             {
                 Steps.HostAndJoinListed("Asker");
-                Steps.Until(() => ZNet.instance != null && !ZNet.instance.IsServer());
+                Steps.WaitUntil(() => ZNet.instance != null && !ZNet.instance.IsServer());
                 GameStandIn.ServerAnswersHandshake(true);
                 Start.Frames(1);
                 Assert.True(ZNet.IsPasswordDialogShowing());
@@ -96,7 +96,7 @@ namespace InvasionMod.Tests.Plugin
                 GameStandIn.ServerDrops(ZNet.ConnectionStatus.ErrorPassword);
                 Start.Frames(1);
                 Assert.Equal("$error_password", FejdStartup.instance.m_connectionFailedError.text);
-                Steps.Until(() => !ModServices.Travel.Pending, 40f);
+                Steps.WaitUntil(() => !ModServices.Travel.Pending, 40f);
                 Start.Frames(1);
                 Assert.Contains("The loading did not finish. The trip was cancelled.", Steps.Shown());
             }

@@ -23,7 +23,7 @@ namespace InvasionMod.Tests.Plugin
             Assert.True(FejdStartup.instance.m_serverPassword.readOnly);
 
             ModServices.Telemetry.FlushSoon();
-            Steps.Until(() => File.Exists(TelemetryBackend.TelemetryService.StorePath)
+            Steps.WaitUntil(() => File.Exists(TelemetryBackend.TelemetryService.StorePath)
                 && File.ReadAllText(TelemetryBackend.TelemetryService.StorePath).Contains("mod_loaded"));
             Assert.Contains("\"mod_loaded\"", File.ReadAllText(TelemetryBackend.TelemetryService.StorePath));
         }

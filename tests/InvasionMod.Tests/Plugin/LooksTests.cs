@@ -56,13 +56,13 @@ namespace InvasionMod.Tests.Plugin
             {
                 Steps.HostInvaded("Looks2", 703, "Ulf", CovenantBadge.None);
                 Start.Frames(30);
-                Steps.Setting("Visuals", "InvadedWorld", false);
+                Steps.Set("Visuals", "InvadedWorld", false);
                 Start.Frames(300);
                 Assert.Empty(Steps.Named("invasionmod_cielo"));
                 Assert.Null(MusicMan.instance.m_triggeredMusic);
                 Assert.Same(EnvMan.instance.GetEnv("Clear"), EnvMan.instance.m_currentEnv);
             }
-            finally { Steps.Setting("Visuals", "InvadedWorld", true); Steps.LeaveWorld(); }
+            finally { Steps.Set("Visuals", "InvadedWorld", true); Steps.LeaveWorld(); }
         }
     }
 }

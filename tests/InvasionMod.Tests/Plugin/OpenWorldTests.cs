@@ -18,7 +18,7 @@ namespace InvasionMod.Tests.Plugin
             {
                 Steps.HostWorld("Opened");
                 Steps.Press(KeyCode.F7);
-                Steps.ClickLabel("Allow invasion");
+                Steps.Click("Allow invasion");
                 Assert.Equal(new[] { "1", "0.9.8", "0", "invasiones", ModServices.Mods.Fingerprint, "0" },
                     new[] { "active", "version", "tier", "password", "mods", "creative" }.Select(k => Steps.MyLobby("invasionmod_" + k)));
                 Assert.Contains("Stop allowing", Steps.Shown());
@@ -31,7 +31,7 @@ namespace InvasionMod.Tests.Plugin
                 Player.m_localPlayer.GetSkills().RaiseSkill(Skills.SkillType.Swords, 1f);
                 Assert.Equal(gates + 1, ZRoutedRpc.m_sent.Count(c => c.m_method == "InvasionMod_SetGate2"));
 
-                Steps.ClickLabel("Stop allowing");
+                Steps.Click("Stop allowing");
                 Assert.Equal("0", Steps.MyLobby("invasionmod_active"));
             }
             finally
@@ -49,7 +49,7 @@ namespace InvasionMod.Tests.Plugin
                 Steps.HostWorld("Creative");
                 ZoneSystem.instance.SetGlobalKey("NoBuildCost");
                 Steps.Press(KeyCode.F7);
-                Steps.ClickLabel("Allow invasion");
+                Steps.Click("Allow invasion");
                 Assert.Equal("0", Steps.MyLobby("invasionmod_active"));
                 Assert.Equal("1", Steps.MyLobby("invasionmod_creative"));
                 Assert.Contains("This world used hammer or creative mode (free building or crafting), so it cannot be opened to invasions.", Steps.Shown());

@@ -16,16 +16,16 @@ namespace InvasionMod.Tests.Plugin
             {
                 Steps.HostWorld("Pacts");
                 Steps.UseStones();
-                Assert.Contains("[E] Swear a pact", Steps.ShownTexts());
+                Assert.Contains("[E] Swear a pact", Steps.Shown());
                 Steps.Click("Swear", 1);
-                Assert.Contains("Swear the Blue pact?", Steps.ShownTexts());
+                Assert.Contains("Swear the Blue pact?", Steps.Shown());
                 Steps.Click("Confirm");
                 Assert.Equal("2", Player.m_localPlayer.m_customData["InvasionMod_Pact"]);
                 Assert.Equal("Center: You swore the Blue pact.", MessageHud.m_shown.Last());
 
                 UnityEngine.EngineLoop.Press(Composition.ModServices.Settings.SearchKey);
                 Start.Frames(1);
-                Assert.Contains("Pact: Blue", Steps.ShownTexts());
+                Assert.Contains("Pact: Blue", Steps.Shown());
                 Steps.Click("Allow invasion");
                 Steps.InvaderArrives(501, "Ragnar", new CovenantBadge(Covenant.Red, 1));
                 Assert.Contains(MessageHud.m_shown, m => m.Contains("Ragnar, Raider entered your world"));
@@ -53,7 +53,7 @@ namespace InvasionMod.Tests.Plugin
                 Assert.Equal("0", Player.m_localPlayer.m_customData["InvasionMod_Pact"]);
 
                 Steps.UseStones();
-                Assert.Contains(Steps.ShownTexts(), t => t == "You can change your pact again in 24 h.");
+                Assert.Contains(Steps.Shown(), t => t == "You can change your pact again in 24 h.");
                 Assert.DoesNotContain(UnityEngine.EngineLoop.Objects, o => o.activeInHierarchy && o.GetComponent<Button>() is Button b
                     && b.interactable && o.GetComponentInChildren<Text>().text == "Swear");
 
@@ -61,7 +61,7 @@ namespace InvasionMod.Tests.Plugin
                 Player.m_localPlayer.transform.position += new UnityEngine.Vector3(40f, 0f, 0f);
                 UnityEngine.EngineLoop.Press(UnityEngine.KeyCode.E);
                 Start.Frames(1);
-                Assert.DoesNotContain("Swear a pact", Steps.ShownTexts());
+                Assert.DoesNotContain("Swear a pact", Steps.Shown());
             }
             finally { Steps.ForgetPact(); Steps.LeaveWorld(); }
         }

@@ -19,14 +19,14 @@ namespace InvasionMod.Tests.Plugin
             {
                 Steps.HostWorld("Raider");
                 Steps.Press(KeyCode.F7);
-                Steps.ClickLabel("Invade random world");
+                Steps.Click("Invade random world");
                 Assert.Contains("Attempting to invade.\n0:00", Steps.Shown());
                 Assert.Contains("Stop searching", Steps.Shown());
 
-                Steps.Until(() => ModServices.Search.Finished);
+                Steps.WaitUntil(() => ModServices.Search.Finished);
                 Assert.True(ModServices.RandomInvasion.Waiting);
                 open = Steps.OtherWorld("Vanaheim");
-                Steps.Until(() => ModServices.Travel.Pending, 20f);
+                Steps.WaitUntil(() => ModServices.Travel.Pending, 20f);
                 Assert.Equal("Center: Trying to invade Vanaheim...", Steps.Hud());
 
                 Steps.Arrive("Vanaheim");
@@ -49,18 +49,18 @@ namespace InvasionMod.Tests.Plugin
             {
                 Steps.HostWorld("Busy");
                 Steps.Press(KeyCode.F7);
-                Steps.ClickLabel("Invade random world");
-                Steps.ClickLabel("Stop searching");
+                Steps.Click("Invade random world");
+                Steps.Click("Stop searching");
                 Assert.False(ModServices.RandomInvasion.Waiting);
                 Assert.DoesNotContain("Attempting to invade.\n0:00", Steps.Shown());
 
-                Steps.ClickLabel("Invade random world");
+                Steps.Click("Invade random world");
                 GameStandIn.PeerConnects(99L, "Guest", "invasiones");
                 Start.Frames(1);
                 Assert.Equal("Center: Invasion search stopped: Other players are in your world: leaving it would close it for them.", Steps.Hud());
                 Assert.False(ModServices.RandomInvasion.Waiting);
 
-                Steps.ClickLabel("Invade random world");
+                Steps.Click("Invade random world");
                 Assert.False(ModServices.RandomInvasion.Waiting);
                 Assert.Contains("Other players are in your world: leaving it would close it for them.", Steps.Shown());
             }

@@ -57,7 +57,7 @@ namespace InvasionMod.Tests.Plugin
                 Steps.Search();
                 Assert.Contains("No lobby answered.", Steps.Shown());
 
-                Steps.ClickLabel("Allow invasion");
+                Steps.Click("Allow invasion");
                 Steps.Search();
                 Assert.Empty(ModServices.Search.Results);
                 Assert.Contains("No worlds to invade right now.", Steps.Shown());

@@ -22,7 +22,7 @@ namespace InvasionMod.Tests.Plugin
                 Steps.Press(KeyCode.F6);
                 Assert.True(ModServices.SearchPanel.IsOpen);
 
-                Steps.ClickLabel("Allow invasion");
+                Steps.Click("Allow invasion");
                 Assert.Equal("secret42", Steps.MyLobby("invasionmod_password"));
                 var gate = (ZPackage)ZRoutedRpc.m_sent.Last(c => c.m_method == "InvasionMod_SetGate2").m_parameters[1];
                 Assert.Equal(25, new ZPackage(gate.GetArray()).ReadInt());

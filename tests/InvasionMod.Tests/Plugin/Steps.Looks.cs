@@ -13,11 +13,6 @@ namespace InvasionMod.Tests.Plugin
         /// <summary>The log's lines from line <paramref name="from"/> on, as one text.</summary>
         public static string LogSince(int from) => string.Join("\n", Jotunn.Logger.Lines.Skip(from));
 
-        /// <summary>The texts of the live, shown UI, in creation order.</summary>
-        public static string[] ShownTexts() =>
-            EngineLoop.Objects.Where(o => o.activeInHierarchy).Select(o => o.GetComponent<Text>())
-                .Where(t => t != null).Select(t => t.text).ToArray();
-
         /// <summary>The telemetry backend's stored documents.</summary>
         public static string[] Stored() =>
             System.IO.File.Exists(TelemetryBackend.TelemetryService.StorePath)
@@ -50,10 +45,6 @@ namespace InvasionMod.Tests.Plugin
             Start.Frames(2);
             return invader;
         }
-
-        /// <summary>Sets a setting as the config file would, through its entry.</summary>
-        public static void Setting<T>(string section, string key, T value) =>
-            Start.Plugin.Config.Bind(section, key, value).Value = value;
 
         /// <summary>The live objects named <paramref name="name"/>.</summary>
         public static GameObject[] Named(string name) => EngineLoop.Objects.Where(o => o.name == name).ToArray();

@@ -32,14 +32,6 @@ namespace InvasionMod.Tests.Plugin
             Start.Frames(1);
         }
 
-        /// <summary>Clicks the visible button with that label, then runs a frame.</summary>
-        public static void ClickLabel(string label)
-        {
-            EngineLoop.Objects.Where(go => go.activeInHierarchy).Select(go => go.GetComponent<Button>())
-                .Single(b => b != null && b.GetComponentInChildren<Text>()?.text == label).onClick.Invoke();
-            Start.Frames(1);
-        }
-
         /// <summary>The texts on screen.</summary>
         public static List<string> Shown() =>
             EngineLoop.Objects.Where(go => go.activeInHierarchy).Select(go => go.GetComponent<Text>())
@@ -98,22 +90,16 @@ namespace InvasionMod.Tests.Plugin
             Start.Frames(1);
         }
 
-        /// <summary>Runs frames until <paramref name="done"/>, at most <paramref name="seconds"/>.</summary>
-        public static void Until(System.Func<bool> done, float seconds = 10f)
-        {
-            for (int i = 0; i < seconds * 60 && !done(); i++) Start.Frames(1);
-        }
-
         /// <summary>
         /// A client on his way: the server asks the world password and accepts him, and he
         /// spawns (without the host's anchor, after its wait).
         /// </summary>
         public static void Arrive(string world)
         {
-            Until(() => ZNet.instance != null && !ZNet.instance.IsServer());
+            WaitUntil(() => ZNet.instance != null && !ZNet.instance.IsServer());
             GameStandIn.ServerAnswersHandshake(true);
             GameStandIn.ServerAccepts(4242L, "Host of " + world, world, "Seed9");
-            Until(() => !ModServices.Travel.Pending);
+            WaitUntil(() => !ModServices.Travel.Pending);
         }
     }
 }

@@ -34,10 +34,10 @@ namespace InvasionMod.Tests.Plugin
             }
         }
 
-        /// <summary>Runs frames until <paramref name="done"/> holds, for at most a minute of game time.</summary>
-        public static void WaitUntil(Func<bool> done)
+        /// <summary>Runs frames until <paramref name="done"/> holds, for at most <paramref name="seconds"/> of game time.</summary>
+        public static void WaitUntil(Func<bool> done, float seconds = 60f)
         {
-            for (int i = 0; i < 240 && !done(); i++) Wait(0.25f);
+            for (int i = 0; i < seconds * 4 && !done(); i++) Wait(0.25f);
         }
 
         /// <summary>Puts an item of the prefab in the local player's inventory, equipped or not.</summary>

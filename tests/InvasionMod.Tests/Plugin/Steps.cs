@@ -40,11 +40,9 @@ namespace InvasionMod.Tests.Plugin
         /// <summary>Opens the hosted world to invasions through the search panel's button.</summary>
         public static void OpenWorld()
         {
-            EngineLoop.Press(ModServices.Settings.SearchKey);
-            Start.Frames(1);
+            Press(ModServices.Settings.SearchKey);
             Click("Allow invasion");
-            EngineLoop.Press(ModServices.Settings.SearchKey);
-            Start.Frames(1);
+            Press(ModServices.Settings.SearchKey);
         }
     }
 }

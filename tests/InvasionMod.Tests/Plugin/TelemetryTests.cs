@@ -27,14 +27,14 @@ namespace InvasionMod.Tests.Plugin
                 Assert.Contains(shipped, d => d.Contains("\"error\"") && d.Contains("no se pudo leer <user>"));
                 Assert.DoesNotContain(shipped, d => d.Contains(Profile + "/"));
 
-                Steps.Setting("Telemetry", "Enabled", false);
+                Steps.Set("Telemetry", "Enabled", false);
                 stored = Steps.Stored().Length;
                 ModServices.Log.Error("no sale");
                 Start.Frames(31 * 60);
                 Assert.Equal(0, ModServices.Telemetry.Queued);
                 Assert.Equal(stored, Steps.Stored().Length);
             }
-            finally { Steps.Setting("Telemetry", "Enabled", true); Steps.LeaveWorld(); }
+            finally { Steps.Set("Telemetry", "Enabled", true); Steps.LeaveWorld(); }
         }
 
         [Fact]
