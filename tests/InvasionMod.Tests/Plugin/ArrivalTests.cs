@@ -3,6 +3,7 @@ using System.Linq;
 using BepInEx;
 using InvasionMod.Composition;
 using InvasionMod.Core.Domain.Covenants;
+using InvasionMod.Core.Domain.Stash;
 using InvasionMod.Infrastructure.Persistence;
 using UnityEngine;
 using Xunit;
@@ -77,6 +78,37 @@ namespace InvasionMod.Tests.Plugin
                 Assert.Contains(Steps.HudSince(hud), m => m.Contains("Your boss power cannot be used in this world"));
                 Assert.Contains(Steps.HudSince(hud), m => m.Contains("A food you brought does not count in this world"));
                 Assert.DoesNotContain(Steps.SentSince(sent), c => c.Contains("SetPvp"));
+            }
+            finally
+            {
+                Steps.EndVisit();
+            }
+        }
+
+        [Fact]
+        public void AStashFileThatCannotBeReadIsNeverWrittenOver()
+        {
+            byte[] otherFormat = { 2, 0, 0, 0, 1, 0, 0, 0, 3, 65, 120, 101 };
+            try
+            {
+                Steps.ArriveAsInvader(1, () =>
+                {
+                    Steps.Give("SwordIron", equip: true);
+                    Directory.CreateDirectory(Path.GetDirectoryName(FileStash.FilePath));
+                    File.WriteAllBytes(FileStash.FilePath, otherFormat);
+                });
+                Steps.Wait(1f);
+
+                Assert.Equal(new[] { "$item_sword_iron" }, Player.m_localPlayer.GetInventory().GetAllItems().Select(i => i.m_shared.m_name));
+                Assert.Equal(otherFormat, File.ReadAllBytes(FileStash.FilePath));
+
+                var sword = new StashedItem { Name = "SwordIron", Stack = 1, Quality = 1 };
+                Assert.True(ModServices.Stash.Replace(new[] { sword, sword }));
+                byte[] cut = File.ReadAllBytes(FileStash.FilePath)[..^4];
+                File.WriteAllBytes(FileStash.FilePath, cut);
+                Assert.Empty(ModServices.Stash.Load());
+                Assert.False(ModServices.Stash.Append(new[] { sword }));
+                Assert.Equal(cut, File.ReadAllBytes(FileStash.FilePath));
             }
             finally
             {

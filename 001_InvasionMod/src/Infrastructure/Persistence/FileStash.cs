@@ -22,6 +22,8 @@ namespace InvasionMod.Infrastructure.Persistence
         private const int FormatVersion = 1;
 
         private readonly IModLogger _log;
+        // Set by Load when the file is there but cannot be read: Append must not write over it.
+        private bool _unreadable;
         private static string _cachedPath;
         private static string _cachedForProfile;
 
@@ -90,6 +92,10 @@ namespace InvasionMod.Infrastructure.Persistence
             try
             {
                 List<StashedItem> all = new List<StashedItem>(Load());
+                if (_unreadable)
+                {
+                    return false;
+                }
                 for (int i = 0; i < items.Count; i++)
                 {
                     all.Add(items[i]);
@@ -156,6 +162,7 @@ namespace InvasionMod.Infrastructure.Persistence
         {
             List<StashedItem> items = new List<StashedItem>();
             string path = FilePath;
+            _unreadable = false;
             if (!File.Exists(path))
             {
                 return items;
@@ -169,6 +176,7 @@ namespace InvasionMod.Infrastructure.Persistence
                 {
                     _log.Warning($"Stash: el archivo de {path} es formato {version} y este mod usa {FormatVersion}. " +
                                  "Los items apartados no se pueden leer; revisa el archivo a mano antes de borrarlo.");
+                    _unreadable = true;
                     return items;
                 }
 
@@ -191,6 +199,8 @@ namespace InvasionMod.Infrastructure.Persistence
             catch (Exception e)
             {
                 _log.Error($"Stash: no se pudo leer {path}, se deja como estaba: {e.Message}");
+                _unreadable = true;
+                items.Clear();
             }
 
             return items;

@@ -96,9 +96,9 @@ namespace InvasionMod.Infrastructure.Ui
             _statusText = message;
             _isError = true;
             _closes = true;
-            // The deadline uses scaled Time.time, while the fade uses unscaled time. With the time
-            // scale at zero, the error stays on screen.
-            _errorUntil = Time.time + seconds;
+            // The deadline uses unscaled time, like the fade, so it also passes while the time scale
+            // is zero.
+            _errorUntil = Time.unscaledTime + seconds;
         }
 
         /// <summary>Oculta la pantalla.</summary>
@@ -124,7 +124,7 @@ namespace InvasionMod.Infrastructure.Ui
             }
 
             // Only ShowError sets _closes. A progress screen stays until Clear is called.
-            if (_closes && Time.time >= _errorUntil)
+            if (_closes && Time.unscaledTime >= _errorUntil)
             {
                 Clear();
                 return;
