@@ -55,7 +55,7 @@ namespace InvasionMod.Patches
                 // Invader wins over defender. Invaders get red bars and a red name, defenders keep
                 // their native bars with a blue name, and everyone else is restored.
                 if (isInvader) Paint(pair.Value);
-                else if (underInvasion && badge.Covenant == Covenant.Defense)
+                else if (underInvasion && badge.Covenant == Covenant.Blue)
                 {
                     // The bars are reset because the same hud may have been painted red earlier.
                     ResetBars(pair.Value);
@@ -105,10 +105,10 @@ namespace InvasionMod.Patches
             // Each assignment is guarded, so unchanged text and color are not set again every
             // frame.
             if (line.Text.text != title) line.Text.text = title;
-            // Rank 2 or above is gold regardless of covenant. Otherwise Offense is red and
+            // Rank 2 or above is gold regardless of covenant. Otherwise Red is red and
             // anything else is blue.
             Color color = badge.Rank >= 2 ? HighestTitleColor
-                : badge.Covenant == Covenant.Offense ? RedTitleColor
+                : badge.Covenant == Covenant.Red ? RedTitleColor
                 : BlueTitleColor;
             if (line.Text.color != color) line.Text.color = color;
             if (!line.Text.gameObject.activeSelf)

@@ -175,13 +175,13 @@ namespace InvasionMod.Infrastructure.Fx
 
         private static Color PactColor(Covenant covenant)
         {
-            // Any covenant that is not Guardian, None included, gets the red palette.
-            return covenant == Covenant.Guardian ? GuardianBlue : Red;
+            // Any covenant that is not Blue, None included, gets the red palette.
+            return covenant == Covenant.Blue ? GuardianBlue : Red;
         }
 
         private static Color PalePactColor(Covenant covenant)
         {
-            return covenant == Covenant.Guardian ? PaleBlue : PaleRed;
+            return covenant == Covenant.Blue ? PaleBlue : PaleRed;
         }
 
         /// <summary>Columna continua roja, visible de lejos.</summary>

@@ -34,7 +34,7 @@ namespace InvasionMod.Infrastructure.Valheim
                 }
                 var badge = CovenantTag.Read(player);
                 var rank = invading
-                    && badge.Covenant == Covenant.Guardian
+                    && badge.Covenant == Covenant.Blue
                     && !InvaderTag.IsInvader(player)
                     ? badge.Rank : 0; // Fuera de casa el Custodio es uno mas: el resguardo
                                       // es una defensa, no un adorno que viaje.
@@ -48,7 +48,7 @@ namespace InvasionMod.Infrastructure.Valheim
         {
             var player = CovenantTag.FindPeer(killerPeer);
             var badge = CovenantTag.Read(player);
-            if (player != null && badge.Covenant == Covenant.Guardian && badge.Rank >= 2)
+            if (player != null && badge.Covenant == Covenant.Blue && badge.Rank >= 2)
             {
                 WorldFx.GuardianBeam(player.transform.position);
             }

@@ -69,7 +69,7 @@ namespace InvasionMod.Infrastructure.Valheim
 
             var strength = InvasionFxRules.StreakIntensity(InvaderTag.Streak(player));
             var badge = CovenantTag.Read(player);
-            var touched = badge.Covenant == Covenant.Invader
+            var touched = badge.Covenant == Covenant.Red
                 && badge.Rank >= 2;
 
             // --- Luz roja en el pecho (es una bola que respira, por AuraPulse).

@@ -2,18 +2,13 @@ namespace InvasionMod.Core.Domain.Covenants
 {
     /// <summary>
     /// The pact a character follows. The numbers are saved in the character and packed into the
-    /// plate badge (CovenantBadge.Code), so they must not change. Other versions name the same
-    /// two pacts Offense/Invader (Red) and Defense/Guardian (Blue).
+    /// plate badge (CovenantBadge.Code), so they must not change.
     /// </summary>
     public enum Covenant
     {
         None = 0,
         Red = 1,
-        Blue = 2,
-        Offense = Red,
-        Invader = Red,
-        Defense = Blue,
-        Guardian = Blue
+        Blue = 2
     }
 
     /// <summary>
@@ -23,7 +18,6 @@ namespace InvasionMod.Core.Domain.Covenants
     public enum CovenantDeed
     {
         SlewHost,
-        SlewInvader,
-        ImposeDefeat = SlewHost
+        SlewInvader
     }
 }

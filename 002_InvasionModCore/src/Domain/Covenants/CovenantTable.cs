@@ -49,7 +49,7 @@ namespace InvasionMod.Core.Domain.Covenants
 
         public static bool Earns(Covenant covenant, CovenantDeed deed)
         {
-            return (covenant == Covenant.Red && deed == CovenantDeed.ImposeDefeat) ||
+            return (covenant == Covenant.Red && deed == CovenantDeed.SlewHost) ||
                    (covenant == Covenant.Blue && deed == CovenantDeed.SlewInvader);
         }
 

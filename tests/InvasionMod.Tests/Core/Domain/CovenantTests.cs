@@ -32,8 +32,6 @@ namespace InvasionMod.Tests.Core.Domain
             Assert.Equal(Covenant.Blue, CovenantTable.Parse("2"));
             Assert.Equal(Covenant.None, CovenantTable.Parse("3"));
             Assert.Equal(Covenant.None, CovenantTable.Parse(null));
-            Assert.Equal(Covenant.Invader, Covenant.Red);
-            Assert.Equal(Covenant.Guardian, Covenant.Blue);
         }
 
         [Fact]
