@@ -222,7 +222,7 @@ public static class ModServices
         // and not already leaving.
         HostAudit = new RunHostAudit(
             VisitorAudit, Session, InvasionTier,
-            _ => AuditAction.Report,
+            _ => AuditAction.Notify,
             peer => VisitorCheck.IsSettled(peer) && !Expeller.IsLeaving(peer),
             Clock);
 

@@ -53,9 +53,9 @@ namespace InvasionMod.Infrastructure.Travel
             FejdStartup startup = FejdStartup.instance;
             if (startup == null || startup.m_profiles == null)
             {
-                // Retry means the start menu isn't ready yet. NotFound is returned when the
+                // MenuNotReady means the start menu isn't ready yet. NoHomeWorld is returned when the
                 // preferred world name is empty or no saved world has that name.
-                return HomeStartResult.Retry;
+                return HomeStartResult.MenuNotReady;
             }
 
             string wanted = PlatformPrefs.GetString("world", "");
@@ -63,7 +63,7 @@ namespace InvasionMod.Infrastructure.Travel
             if (world == null)
             {
                 _log.Warning($"No se encontro el mundo propio '{wanted}' para volver.");
-                return HomeStartResult.NotFound;
+                return HomeStartResult.NoHomeWorld;
             }
 
             if (_remembered)

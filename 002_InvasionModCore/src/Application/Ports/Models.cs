@@ -8,11 +8,7 @@ namespace InvasionMod.Core.Application.Ports
         /// </summary>
         MenuNotReady,
         Started,
-        NoHomeWorld,
-        /// <summary>The home gateway's name for MenuNotReady: try again later.</summary>
-        Retry = MenuNotReady,
-        /// <summary>The home gateway's name for NoHomeWorld.</summary>
-        NotFound = NoHomeWorld
+        NoHomeWorld
     }
 }
 

@@ -223,7 +223,7 @@ namespace InvasionMod.Core.Application.UseCases
         {
             var verdict = GateAuthority.Decide(_context.IsHost, sender, serverPeer);
             if (verdict == GateAuthorityVerdict.LocalIsHost) return verdict;
-            if (verdict == GateAuthorityVerdict.Unauthenticated)
+            if (verdict == GateAuthorityVerdict.NotFromServer)
             {
                 _log.Warning(
                     "Aviso de muerte del host ignorado: vino del peer " + sender
@@ -258,7 +258,7 @@ namespace InvasionMod.Core.Application.UseCases
         {
             var verdict = GateAuthority.Decide(_context.IsHost, sender, serverPeer);
             if (verdict == GateAuthorityVerdict.LocalIsHost) return verdict;
-            if (verdict == GateAuthorityVerdict.Unauthenticated)
+            if (verdict == GateAuthorityVerdict.NotFromServer)
             {
                 _log.Warning(
                     "Aviso de expulsion ignorado: vino del peer " + sender

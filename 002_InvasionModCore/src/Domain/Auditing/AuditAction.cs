@@ -6,8 +6,6 @@ namespace InvasionMod.Core.Domain.Auditing
     public enum AuditAction
     {
         Notify,
-        Kick,
-        /// <summary>The host audit's name for Notify.</summary>
-        Report = Notify
+        Kick
     }
 }

@@ -11,8 +11,6 @@ namespace InvasionMod.Core.Domain.Net
         /// <summary>A local sink, or a sender that isn't the server's connection.</summary>
         NotFromServer,
         /// <summary>The host already knows his own world's gate.</summary>
-        LocalIsHost,
-        /// <summary>The return-home handlers' name for NotFromServer.</summary>
-        Unauthenticated = NotFromServer
+        LocalIsHost
     }
 }

@@ -15,10 +15,10 @@ namespace InvasionMod.Tests.Core.Domain
         }
 
         [Fact]
-        public void Unauthenticated_is_the_rejection_of_a_foreign_sender()
+        public void NotFromServer_is_the_rejection_of_a_foreign_sender()
         {
-            Assert.Equal(GateAuthorityVerdict.Unauthenticated, GateAuthority.Decide(false, 8, 7));
-            Assert.NotEqual(GateAuthorityVerdict.Unauthenticated, GateAuthority.Decide(false, 7, 7));
+            Assert.Equal(GateAuthorityVerdict.NotFromServer, GateAuthority.Decide(false, 8, 7));
+            Assert.NotEqual(GateAuthorityVerdict.NotFromServer, GateAuthority.Decide(false, 7, 7));
         }
     }
 
