@@ -32,14 +32,14 @@ namespace InvasionMod.Infrastructure.Travel
             }
 
             return new DestinationStatus(
-                Online: true,
-                NetworkVersion: (int)data.m_networkVersion,
-                IsPasswordProtected: data.m_isPasswordProtected,
-                ServerName: data.m_serverName,
-                PlayerCount: (int)data.m_playerCount,
-                PlayerLimit: (int)data.m_playerLimit,
-                JoinType: serverData.m_joinData.m_type.ToString(),
-                JoinToken: serverData.m_joinData);
+                online: true,
+                networkVersion: (int)data.m_networkVersion,
+                isPasswordProtected: data.m_isPasswordProtected,
+                serverName: data.m_serverName,
+                playerCount: (int)data.m_playerCount,
+                playerLimit: (int)data.m_playerLimit,
+                joinType: serverData.m_joinData.m_type.ToString(),
+                joinToken: serverData.m_joinData);
         }
 
         public bool TryJoin(object joinToken)

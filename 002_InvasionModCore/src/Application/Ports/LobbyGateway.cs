@@ -80,23 +80,23 @@ namespace InvasionMod.Core.Application.Ports
         /// The default value has Online false, which makes it the Offline status.
         /// </summary>
         public DestinationStatus(
-            bool Online,
-            int NetworkVersion,
-            bool IsPasswordProtected,
-            string ServerName,
-            int PlayerCount,
-            int PlayerLimit,
-            string JoinType,
-            object JoinToken)
+            bool online,
+            int networkVersion,
+            bool isPasswordProtected,
+            string serverName,
+            int playerCount,
+            int playerLimit,
+            string joinType,
+            object joinToken)
         {
-            this.Online = Online;
-            this.NetworkVersion = NetworkVersion;
-            PasswordProtected = IsPasswordProtected;
-            this.ServerName = ServerName;
-            this.PlayerCount = PlayerCount;
-            this.PlayerLimit = PlayerLimit;
-            ServerType = JoinType;
-            this.JoinToken = JoinToken;
+            Online = online;
+            NetworkVersion = networkVersion;
+            PasswordProtected = isPasswordProtected;
+            ServerName = serverName;
+            PlayerCount = playerCount;
+            PlayerLimit = playerLimit;
+            ServerType = joinType;
+            JoinToken = joinToken;
         }
 
         /// <summary>The default, equal to "the world has closed".</summary>
