@@ -11,7 +11,7 @@ namespace InvasionMod.Core.Domain.Progression
     public sealed class ProgressionGate
     {
         /// <summary>El techo que impone el mod.</summary>
-        public static int HighestAllowed => 7;
+        public static int HighestAllowed => TierScale.Max;
 
         /// <summary>
         /// Not checked for null here; every TierOf call goes through it.
