@@ -1,5 +1,3 @@
-using InvasionMod.Core.Domain.Discovery;
-
 namespace InvasionMod.Core.Domain.Net
 {
     /// <summary>
