@@ -68,9 +68,9 @@ namespace InvasionMod.Core.Application.UseCases
             _passwords.Arm(string.IsNullOrEmpty(chosen.WorldPassword) ? null : chosen.WorldPassword);
             var result = _travel.Request(chosen.LobbyId, chosen.OwnerId, chosen.Label, chosen.WorldName);
 
-            // The password is armed before the travel request. On any outcome other than Ok it is
+            // The password is armed before the travel request. On any outcome other than Started it is
             // cleared, so it does not stay armed for a later join to a different world.
-            if (result != TravelRequestOutcome.Ok)
+            if (result != TravelRequestOutcome.Started)
             {
                 _passwords.Clear();
             }

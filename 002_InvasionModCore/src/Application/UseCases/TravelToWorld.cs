@@ -13,9 +13,7 @@ namespace InvasionMod.Core.Application.UseCases
         Started,
         UnknownOwner,
         OwnWorld,
-        NotInWorld,
-        /// <summary>The name JoinListedWorld compares against: the trip started.</summary>
-        Ok = Started
+        NotInWorld
     }
 
     /// <summary>
