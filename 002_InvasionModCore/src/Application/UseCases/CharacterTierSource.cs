@@ -45,7 +45,7 @@ namespace InvasionMod.Core.Application.UseCases
 
             int tier = 0;
             // Scanning stops early once the tier reaches 7.
-            for (int i = 0; i < count && tier < 7; i++)
+            for (int i = 0; i < count && tier < TierScale.Max; i++)
             {
                 string itemName = _known.Get(i);
                 if (string.IsNullOrEmpty(itemName))

@@ -123,10 +123,10 @@ namespace InvasionMod.Core.Application.UseCases
 
                 // For example, left at 1000 and now 50000: 1000 + 86400 - 50000 = 37400 seconds to
                 // go.
-                long remaining = left + 86400L - _utcSeconds();
+                long remaining = left + CovenantTable.ChangeWaitSeconds - _utcSeconds();
                 // Clamped to 0..86400, so a past deadline reads 0 and a clock set backwards never
                 // asks for more than a day.
-                return Math.Max(0, Math.Min(remaining, 86400L));
+                return Math.Max(0, Math.Min(remaining, CovenantTable.ChangeWaitSeconds));
             }
         }
 
@@ -143,12 +143,12 @@ namespace InvasionMod.Core.Application.UseCases
             // you follow none, says that instead of sending you to the stones.
             if (target == Current)
             {
-                return target == Covenant.None ? "You follow no pact." : "You already follow this pact.";
+                return target == Covenant.None ? CovenantTable.NoPactToRenounce : CovenantTable.AlreadySworn;
             }
 
             if (!atStones)
             {
-                return "Go to the Sacrificial Stones to change your pact.";
+                return CovenantTable.GoToStones;
             }
 
             long wait = ChangeWaitSeconds;

@@ -121,7 +121,7 @@ namespace InvasionMod.Core.Application.UseCases
                         CrafterId = entry.CrafterId,
                         CrafterName = entry.CrafterName
                     });
-                    _summary.Add(entry.Name + (entry.Quality > 2 ? " level " + entry.Quality : string.Empty)
+                    _summary.Add(entry.Name + (entry.Quality > ProgressionGate.FreeQuality ? " level " + entry.Quality : string.Empty)
                         + " (" + TierScale.Name(wanted) + ")");
                     _toRemove.Add(index);
                 }

@@ -160,12 +160,12 @@ namespace InvasionMod.Core.Application.UseCases
             // sincronizada de la red (EnemyEvent.cs), y con la hora local cada uno se
             // iba por su lado.
             _candidates = SpawnSiteRules.Candidates(_plannedTerrain, host.X, host.Z, startAngle, MaxCandidates);
-            // An empty list ends placement at once. The 3000 m in the message is a literal in the
-            // text, not a value passed to Candidates.
+            // An empty list ends placement at once. The distance in the message is the
+            // MaxDistance that Candidates searches within.
             if (_candidates.Count == 0)
             {
                 _done = true;
-                _log.Warning($"Aparicion del invasor: no hay tierra a menos de {3000f:0} m del host {host}, aparece donde diga el juego.");
+                _log.Warning($"Aparicion del invasor: no hay tierra a menos de {SpawnSiteRules.MaxDistance:0} m del host {host}, aparece donde diga el juego.");
             }
             else
             {
