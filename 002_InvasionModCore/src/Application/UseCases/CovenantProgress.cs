@@ -100,10 +100,10 @@ namespace InvasionMod.Core.Application.UseCases
             {
                 // The pact can be changed only by the host in their own world, with no invasion
                 // running, no travel pending and a character to write to.
-                bool mine = _session.IsHost && !_visit.InForeignWorld
+                bool allowed = _session.IsHost && !_visit.InForeignWorld
                             && !_status.InvasionActive && !_session.TravelPending
                             && _store.Available;
-                return mine ? null : BlockedMessage;
+                return allowed ? null : BlockedMessage;
             }
         }
 

@@ -100,8 +100,8 @@ namespace InvasionMod.Core.Application.UseCases
             {
                 InventoryEntry entry = _inventory.Get(index);
                 // The tier depends on quality too, as in ShouldBlock and the report to the host.
-                int wanted = _gate.TierOf(entry.Name, entry.Quality);
-                if (wanted > tier)
+                int itemTier = _gate.TierOf(entry.Name, entry.Quality);
+                if (itemTier > tier)
                 {
                     if (entry.Equipped)
                     {
@@ -122,7 +122,7 @@ namespace InvasionMod.Core.Application.UseCases
                         CrafterName = entry.CrafterName
                     });
                     _summary.Add(entry.Name + (entry.Quality > ProgressionGate.FreeQuality ? " level " + entry.Quality : string.Empty)
-                        + " (" + TierScale.Name(wanted) + ")");
+                        + " (" + TierScale.Name(itemTier) + ")");
                     _toRemove.Add(index);
                 }
             }

@@ -31,9 +31,9 @@ namespace InvasionMod.Core.Application.UseCases
         {
             int tier = _visit.Tier;
             // Expects a value in [0, 1); below 0.5 picks the second kind, so each kind gets half.
-            bool tier2 = _random() < 0.5;
-            string prefab = IdolTable.Prefab(tier, tier2);
-            string name = IdolTable.DisplayName(tier, tier2);
+            bool second = _random() < 0.5;
+            string prefab = IdolTable.Prefab(tier, second);
+            string name = IdolTable.DisplayName(tier, second);
 
             StashedItem item = new StashedItem
             {

@@ -49,9 +49,9 @@ namespace InvasionMod.Core.Application.UseCases
                 return null;
             }
             // _random() decides the item through KillRewardTable.
-            int kill = KillRewardTable.Pick(_random());
-            string prefab = KillRewardTable.Prefab(kill);
-            string name = KillRewardTable.DisplayName(kill);
+            int pick = KillRewardTable.Pick(_random());
+            string prefab = KillRewardTable.Prefab(pick);
+            string name = KillRewardTable.DisplayName(pick);
             StashedItem item = new StashedItem
             {
                 Name = prefab,

@@ -22,7 +22,7 @@ namespace InvasionMod.Core.Application.UseCases
         private readonly IModLogger _log;
 
         private bool _wasForced;
-        private bool _before;
+        private bool _wasPublic;
 
         public KeepInvasionVisible(InvasionStatusProvider status, IPlayerGateway player, IModLogger log)
         {
@@ -51,8 +51,8 @@ namespace InvasionMod.Core.Application.UseCases
                 if (!_wasForced)
                 {
                     _wasForced = true;
-                    _before = _player.IsPositionPublic;
-                    _log.Info($"Posicion en el mapa forzada por la invasion ({_status.Current.Cause}); antes estaba {(_before ? "publica." : "oculta.")}");
+                    _wasPublic = _player.IsPositionPublic;
+                    _log.Info($"Posicion en el mapa forzada por la invasion ({_status.Current.Cause}); antes estaba {(_wasPublic ? "publica." : "oculta.")}");
                 }
 
                 // Re-checked on every forced tick, but written only when it differs, so nothing is
@@ -72,8 +72,8 @@ namespace InvasionMod.Core.Application.UseCases
 
             // Restores the remembered setting once, on the first tick after forcing ends.
             _wasForced = false;
-            _player.SetPositionPublic(_before);
-            _log.Info($"Posicion en el mapa: la invasion termino, vuelve a estar {(_before ? "publica." : "oculta.")}");
+            _player.SetPositionPublic(_wasPublic);
+            _log.Info($"Posicion en el mapa: la invasion termino, vuelve a estar {(_wasPublic ? "publica." : "oculta.")}");
         }
     }
 }

@@ -318,9 +318,9 @@ namespace InvasionMod.Core.Application.UseCases
             if (_clock.Now - _leftAt > MenuTimeout)
             {
                 _log.Error("Vuelta a casa cancelada: el menu no aparecio a tiempo.");
-                bool wasKicked = _goHome;
+                bool goingHome = _goHome;
                 Reset();
-                if (wasKicked) _menu.TryShowConnectionError(MenuTimeoutMessage);
+                if (goingHome) _menu.TryShowConnectionError(MenuTimeoutMessage);
                 return;
             }
 

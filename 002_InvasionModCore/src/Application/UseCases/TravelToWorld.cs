@@ -294,7 +294,7 @@ namespace InvasionMod.Core.Application.UseCases
             if (_travel.InWorld)
             {
                 // Copied because Reset clears them.
-                var banner = _shortName;
+                var shortName = _shortName;
                 var world = _destinationName;
                 Reset();
 
@@ -306,7 +306,7 @@ namespace InvasionMod.Core.Application.UseCases
                 _telemetry.Event("invasion_arrived", "invasor " + TierScale.Name(invaderTier));
                 _view.Clear();
                 _log.Info("Llegaste a '" + world + "'.");
-                _notifier.ShowBanner(Banner.Invading(banner));
+                _notifier.ShowBanner(Banner.Invading(shortName));
                 return;
             }
 
