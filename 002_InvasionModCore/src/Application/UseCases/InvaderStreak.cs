@@ -4,9 +4,8 @@ using InvasionMod.Core.Application.Ports;
 namespace InvasionMod.Core.Application.UseCases
 {
     /// <summary>
-    /// Cuenta las invasiones ganadas seguidas (notas/invasion-scaling.md
-    /// secciones 9.6 y 17). Vive en este mundo, o sea: si el invasor se muda
-    /// a otro mundo, vuelve a cero como si nunca hubiera ganado (17.2).
+    /// Cuenta las invasiones ganadas seguidas. Vive en este mundo, o sea: si el
+    /// invasor se muda a otro mundo, vuelve a cero como si nunca hubiera ganado.
     /// </summary>
     public sealed class InvaderStreak
     {

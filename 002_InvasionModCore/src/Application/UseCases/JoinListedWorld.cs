@@ -8,8 +8,8 @@ namespace InvasionMod.Core.Application.UseCases
 {
     /// <summary>
     /// El jugador elige un mundo de los resultados del panel y viaja a el.
-    /// Reusa el mecanismo nativo del juego (travel al lobby + PasswordDialog) que
-    /// AUDIT ya confirmo que funciona para mundos nacidos como Invader (5.3).
+    /// Reusa el mecanismo nativo del juego (travel al lobby + PasswordDialog), que
+    /// ya se confirmo que funciona para mundos nacidos como Invader.
     /// </summary>
     public sealed class JoinListedWorld
     {

@@ -6,7 +6,7 @@ using InvasionMod.Core.Domain.Visit;
 namespace InvasionMod.Core.Application.UseCases
 {
     /// <summary>
-    /// PVP forzado durante la invasion (notas/invasion-gating.md seccion 9). El
+    /// PVP forzado durante la invasion. El
     /// host decide quien esta siendo invadido; cada cliente se lo manda a sus
     /// invitados por ZDO y asi todos comparten quien corre riesgo.
     /// </summary>

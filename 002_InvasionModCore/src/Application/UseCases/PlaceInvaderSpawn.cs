@@ -8,7 +8,7 @@ using InvasionMod.Core.Domain.Visit;
 namespace InvasionMod.Core.Application.UseCases
 {
     /// <summary>
-    /// Donde aparece el invasor (KNOWN_GAPS.md 26): no sirve que el juego lo
+    /// Donde aparece el invasor: no sirve que el juego lo
     /// ponga lejos o en el agua (los clientes no tienen ObZone y la simulacion
     /// se apaga), pero tampoco se le puede decir al juego el lugar exacto
     /// porque en una isla es una cueva. El host manda su posicion, el juego la
@@ -142,8 +142,7 @@ namespace InvasionMod.Core.Application.UseCases
             if (!_arrivingAsInvader())
             {
                 // El invasor donde esta es la cola del juego: sus dos puntos de
-                // entrada son reales (INVADER_SPAWN_CONTROL_DATA.md del paquete del
-                // juego), uno viene por tierra y otro bajando del cielo. Mandarlo a
+                // entrada son reales, uno viene por tierra y otro bajando del cielo. Mandarlo a
                 // un triangulo flojo cerca del host lo tiraba al agua y lo dejaba
                 // pegado al mar.
                 _done = true;

@@ -10,7 +10,7 @@ namespace InvasionMod.Core.Application.UseCases
     /// El aviso del host con el tope de progresion del mundo al que se viaja.
     /// Es lo mas profundo del mod (hace el viaje posible), asi que aqui se
     /// chequea el origen antes de aceptarlo y se dice como queda el jugador en
-    /// este mundo (notas/world-gate.md seccion 5.2).
+    /// este mundo.
     /// </summary>
     public sealed class ReceiveWorldGate
     {
@@ -35,7 +35,7 @@ namespace InvasionMod.Core.Application.UseCases
         /// El aviso llega a la vez a todos los peers de la topologia plana, asi
         /// que cada cliente se encuentra al host en casi todos. Gate chequea el
         /// origen ANTES de aceptar (GateAuthority), como el resto de los mensajes
-        /// rpc de este mod a partir de Checkpoint 2: un peer ajeno puede mandar
+        /// rpc de este mod: un peer ajeno puede mandar
         /// hasta el tope que quiera y la barrera no salta hasta el bit de host del
         /// ZDO, asi que sin esto le baja el nivel a todos en la proxima aparicion.
         /// </summary>

@@ -10,7 +10,7 @@ namespace InvasionMod.Core.Application.UseCases
 {
     /// <summary>
     /// El cliente viajero le avisa al host como quedo su inventario bajo el tope
-    /// y su firma de mods (WORLD_GATE_SPEC_v2.md A.3). El host cruza la firma
+    /// y su firma de mods. El host cruza la firma
     /// con RelevantModFingerprints y puede advertir en mundos que no la declaran.
     /// </summary>
     public sealed class ReportGateCompliance
@@ -74,8 +74,8 @@ namespace InvasionMod.Core.Application.UseCases
             // instead of waiting.
             if (!_session.InForeignWorld || _context.IsHost)
             {
-                // El aviso llego estando yo de host (se corrigio el perfil tarde,
-                // Answer Formula rev. 5, gap 4): no hay reporte que hacer y no se
+                // El aviso llego estando yo de host (se corrigio el perfil tarde):
+                // no hay reporte que hacer y no se
                 // espera por un inventario en un mundo del que ya no soy visitante.
                 _pending = false;
                 return false;

@@ -6,8 +6,8 @@ using InvasionMod.Core.Domain.Stash;
 namespace InvasionMod.Core.Application.UseCases
 {
     /// <summary>
-    /// Devuelve al inventario lo que el invasor trajo al invadir un mundo ajeno
-    /// (docs/answers/invasion-rewards.md). Equipado vuelve equipado; lo que no
+    /// Devuelve al inventario lo que el invasor trajo al invadir un mundo ajeno.
+    /// Equipado vuelve equipado; lo que no
     /// entra por mochila llena, peso o un nivel minimo mas alto que el del
     /// jugador se entierra en una tumba sin ZNetView junto a su inventario, con
     /// un mensaje, y el sellado del recogedor lo guarda. Las caidas de este
@@ -50,7 +50,7 @@ namespace InvasionMod.Core.Application.UseCases
 
         /// <summary>
         /// El mensaje que se muestra en el mundo de origen al terminar el viaje del
-        /// invasor (invasion-rewards.md 14). <paramref name="inInventory"/> cuenta lo
+        /// invasor. <paramref name="inInventory"/> cuenta lo
         /// que volvio vivo: en una victoria tambien el premio del juego, que ya esta
         /// adentro por el pickup y no cabe ni caminando a la tumba. Las partes se
         /// arman en ingles, que es el idioma del juego y el de los demas mensajes del
