@@ -93,7 +93,6 @@ namespace InvasionMod.Core.Application.UseCases
             _excess.Clear();
             _toRemove.Clear();
             _summary.Clear();
-            int removed;
             // Walking from the end means _toRemove holds indices in descending order. The removal
             // loop below relies on that.
             for (int index = count - 1; index >= 0; index--)
@@ -135,7 +134,7 @@ namespace InvasionMod.Core.Application.UseCases
             {
                 return 0;
             }
-            removed = _toRemove.Count;
+            int removed = _toRemove.Count;
             // Index descending: removes one by one do not shift the rest.
             for (int i = 0; i < removed; i++)
             {

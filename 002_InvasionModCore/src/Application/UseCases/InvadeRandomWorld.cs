@@ -58,7 +58,7 @@ namespace InvasionMod.Core.Application.UseCases
             int seconds = elapsed < 0f ? 0 : (int)elapsed;
             // For example, 125.7 s gives 125 s: 1 + 125 % 3 = 3 dots and "2:05". A negative value
             // shows "." and "0:00".
-            string dots = new string('.', 1 + ((seconds) % 3));
+            string dots = new string('.', 1 + seconds % 3);
             return "Attempting to invade" + dots + "\n" + (seconds / 60) + ":" + (seconds % 60).ToString("00");
         }
 

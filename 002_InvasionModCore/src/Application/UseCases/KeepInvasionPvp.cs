@@ -91,8 +91,7 @@ namespace InvasionMod.Core.Application.UseCases
             }
 
             // Restores the player's own manual choice. If that choice was on, PvP simply stays on.
-            var original = _visit.PvpManual;
-            _player.SetPvp(original);
+            _player.SetPvp(_visit.PvpManual);
             _log.Info($"PvP forzado quitado: ya no hay invasores ({_status.Current.Cause}).");
         }
 
