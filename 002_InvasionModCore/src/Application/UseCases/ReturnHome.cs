@@ -108,8 +108,8 @@ namespace InvasionMod.Core.Application.UseCases
             {
                 if (_phase == Phase.Idle || !HasCurtain(_reason)) return 0f;
                 if (_phase == Phase.AwaitingMenu) return 1f;
-                float v = (_clock.Now - (_leaveAt - FadeDuration)) / FadeDuration;
-                return v <= 0f ? 0f : (v >= 1f ? 1f : v);
+                float alpha = (_clock.Now - (_leaveAt - FadeDuration)) / FadeDuration;
+                return alpha <= 0f ? 0f : (alpha >= 1f ? 1f : alpha);
             }
         }
 
