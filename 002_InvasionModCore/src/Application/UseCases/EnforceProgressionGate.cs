@@ -93,15 +93,14 @@ namespace InvasionMod.Core.Application.UseCases
             _excess.Clear();
             _toRemove.Clear();
             _summary.Clear();
-            int removed;
             // Walking from the end means _toRemove holds indices in descending order. The removal
             // loop below relies on that.
             for (int index = count - 1; index >= 0; index--)
             {
                 InventoryEntry entry = _inventory.Get(index);
                 // The tier depends on quality too, as in ShouldBlock and the report to the host.
-                int wanted = _gate.TierOf(entry.Name, entry.Quality);
-                if (wanted > tier)
+                int itemTier = _gate.TierOf(entry.Name, entry.Quality);
+                if (itemTier > tier)
                 {
                     if (entry.Equipped)
                     {
@@ -121,8 +120,8 @@ namespace InvasionMod.Core.Application.UseCases
                         CrafterId = entry.CrafterId,
                         CrafterName = entry.CrafterName
                     });
-                    _summary.Add(entry.Name + (entry.Quality > 2 ? " level " + entry.Quality : string.Empty)
-                        + " (" + TierScale.Name(wanted) + ")");
+                    _summary.Add(entry.Name + (entry.Quality > ProgressionGate.FreeQuality ? " level " + entry.Quality : string.Empty)
+                        + " (" + TierScale.Name(itemTier) + ")");
                     _toRemove.Add(index);
                 }
             }
@@ -135,7 +134,7 @@ namespace InvasionMod.Core.Application.UseCases
             {
                 return 0;
             }
-            removed = _toRemove.Count;
+            int removed = _toRemove.Count;
             // Index descending: removes one by one do not shift the rest.
             for (int i = 0; i < removed; i++)
             {

@@ -6,7 +6,7 @@ using InvasionMod.Core.Domain.Visit;
 namespace InvasionMod.Core.Application.UseCases
 {
     /// <summary>
-    /// PVP forzado durante la invasion (notas/invasion-gating.md seccion 9). El
+    /// PVP forzado durante la invasion. El
     /// host decide quien esta siendo invadido; cada cliente se lo manda a sus
     /// invitados por ZDO y asi todos comparten quien corre riesgo.
     /// </summary>
@@ -91,8 +91,7 @@ namespace InvasionMod.Core.Application.UseCases
             }
 
             // Restores the player's own manual choice. If that choice was on, PvP simply stays on.
-            var original = _visit.PvpManual;
-            _player.SetPvp(original);
+            _player.SetPvp(_visit.PvpManual);
             _log.Info($"PvP forzado quitado: ya no hay invasores ({_status.Current.Cause}).");
         }
 

@@ -8,7 +8,7 @@ using InvasionMod.Core.Domain.Visit;
 namespace InvasionMod.Core.Application.UseCases
 {
     /// <summary>
-    /// Donde aparece el invasor (KNOWN_GAPS.md 26): no sirve que el juego lo
+    /// Donde aparece el invasor: no sirve que el juego lo
     /// ponga lejos o en el agua (los clientes no tienen ObZone y la simulacion
     /// se apaga), pero tampoco se le puede decir al juego el lugar exacto
     /// porque en una isla es una cueva. El host manda su posicion, el juego la
@@ -142,8 +142,7 @@ namespace InvasionMod.Core.Application.UseCases
             if (!_arrivingAsInvader())
             {
                 // El invasor donde esta es la cola del juego: sus dos puntos de
-                // entrada son reales (INVADER_SPAWN_CONTROL_DATA.md del paquete del
-                // juego), uno viene por tierra y otro bajando del cielo. Mandarlo a
+                // entrada son reales, uno viene por tierra y otro bajando del cielo. Mandarlo a
                 // un triangulo flojo cerca del host lo tiraba al agua y lo dejaba
                 // pegado al mar.
                 _done = true;
@@ -160,12 +159,12 @@ namespace InvasionMod.Core.Application.UseCases
             // sincronizada de la red (EnemyEvent.cs), y con la hora local cada uno se
             // iba por su lado.
             _candidates = SpawnSiteRules.Candidates(_plannedTerrain, host.X, host.Z, startAngle, MaxCandidates);
-            // An empty list ends placement at once. The 3000 m in the message is a literal in the
-            // text, not a value passed to Candidates.
+            // An empty list ends placement at once. The distance in the message is the
+            // MaxDistance that Candidates searches within.
             if (_candidates.Count == 0)
             {
                 _done = true;
-                _log.Warning($"Aparicion del invasor: no hay tierra a menos de {3000f:0} m del host {host}, aparece donde diga el juego.");
+                _log.Warning($"Aparicion del invasor: no hay tierra a menos de {SpawnSiteRules.MaxDistance:0} m del host {host}, aparece donde diga el juego.");
             }
             else
             {
