@@ -33,12 +33,12 @@ internal static class FejdStartup_OnWorldStart_ForceServerOptions
         FejdStartup fejd = __instance;
         World world = fejd.m_world;
 
-        string valid;
+        string error;
         // On invalid settings the world starts with the options the player chose. This prefix
         // always returns true, so the original always runs.
-        if (!ModServices.Settings.TryValidate(world, out valid))
+        if (!ModServices.Settings.TryValidate(world, out error))
         {
-            ModServices.Log.Error("No se forzo comunidad: " + valid +
+            ModServices.Log.Error("No se forzo comunidad: " + error +
                 ". Arreglar 'Server > Password' en BepInEx/config/com.null.invasionmod.cfg, o poner 'ForceCommunity' en false para abrir un mundo privado.");
             return true;
         }

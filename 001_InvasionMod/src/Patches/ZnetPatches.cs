@@ -89,14 +89,14 @@ internal static class ZNet_Awake_RegisterRpc
             try
             {
                 // Either source marking the sender as an invader is enough.
-                bool killerIsInvader =
+                bool victimWasInvader =
                     ModServices.Visit.IsInvaderPeer(sender) ||
                     InvaderTag.IsInvaderPeer(sender);
 
-                pact = ModServices.Covenants.OnPlayerDied(sender, myUid, killer, playerName, killerIsInvader);
+                pact = ModServices.Covenants.OnPlayerDied(sender, myUid, killer, playerName, victimWasInvader);
 
                 // Solo si el que envia es invasor se nombra al asesino con su titulo.
-                if (killerIsInvader)
+                if (victimWasInvader)
                 {
                     titledKiller = CovenantTag.TitledName(CovenantTag.FindPeer(killer));
 
