@@ -62,16 +62,15 @@ namespace InvasionMod.Infrastructure.Ui
             if (_panel == null) return;
             // Se destruye al acabar o si cambia el contenedor de la interfaz.
             var elapsed = Time.unscaledTime - _shownAt;
-            // 3.9 s is the length of the banner, and it appears again in the growth below; both
-            // must change together.
-            if (elapsed >= 3.9f || !ReferenceEquals(_parent, GUIManager.CustomGUIFront))
+            // BannerTimeline.Life is the length of the banner, and the growth below spans it too.
+            if (elapsed >= BannerTimeline.Life || !ReferenceEquals(_parent, GUIManager.CustomGUIFront))
             {
                 Destroy();
                 return;
             }
             _group.alpha = BannerTimeline.Alpha(elapsed);
             // Grows linearly from 1 to 1.06; at 1.95 s the scale is 1.03.
-            var scale = 1f + TitleGrowth * (elapsed / 3.9f);
+            var scale = 1f + TitleGrowth * (elapsed / BannerTimeline.Life);
             _title.localScale = new Vector3(scale, scale, 1f);
         }
 

@@ -54,7 +54,7 @@ namespace InvasionMod.Infrastructure.Ui
         /// <summary>
         /// The prompt sits 110 below the top of the screen rather than the indicator's default 70.
         /// </summary>
-        private readonly SearchIndicator _hint = new SearchIndicator(110f);
+        private readonly SearchIndicator _hint = new SearchIndicator(HintTop);
 
         private UnityEngine.GameObject _panel;
         private UnityEngine.GameObject _parent;
@@ -354,7 +354,7 @@ namespace InvasionMod.Infrastructure.Ui
 
             long wait = _covenants.ChangeWaitSeconds;
             return wait <= 0L
-                ? "After you leave a pact, you must wait " + CovenantTable.WaitText(86400L) + " to swear another."
+                ? "After you leave a pact, you must wait " + CovenantTable.WaitText(CovenantTable.ChangeWaitSeconds) + " to swear another."
                 : CovenantTable.WaitMessage(wait);
         }
 

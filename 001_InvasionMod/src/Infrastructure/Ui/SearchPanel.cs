@@ -196,8 +196,8 @@ namespace InvasionMod.Infrastructure.Ui
             Place(_invadeButton, (PanelWidth - InvadeWidth) / 2f, 96f, InvadeWidth, 34f);
             _invadeButton.GetComponent<Button>().onClick.AddListener(() => Click("invadir un mundo al azar", _invade));
 
-            _pactTitle = gui.CreateText(string.Empty, _panel.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), Vector2.zero, gui.AveriaSerifBold, 18, gui.ValheimOrange, true, Color.black, ContentWidth, 32f);
-            Place(_pactTitle, Margin, PactTop, ContentWidth, 32f);
+            _pactTitle = gui.CreateText(string.Empty, _panel.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), Vector2.zero, gui.AveriaSerifBold, 18, gui.ValheimOrange, true, Color.black, ContentWidth, PactHeight);
+            Place(_pactTitle, Margin, PactTop, ContentWidth, PactHeight);
             FitText(_pactTitle, TextAnchor.MiddleCenter);
             _pactText = gui.CreateText(string.Empty, _panel.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), Vector2.zero, gui.AveriaSerif, 14, Color.white, true, Color.black, ContentWidth, PactTextHeight);
             Place(_pactText, Margin, 172f, ContentWidth, PactTextHeight);

@@ -372,8 +372,8 @@ namespace InvasionMod.Infrastructure.Ui
 
             // Titulo, destino y estado, centrados en pantalla.
             GameObject title = Line(gui, 46, InvadingColor, 80f, 80f, TextAnchor.MiddleCenter);
-            GameObject name = Line(gui, 26, Color.white, 15f, 50f, TextAnchor.MiddleCenter);
-            GameObject status = Line(gui, 19, new Color(0.80f, 0.80f, 0.80f), -60f, 90f,
+            GameObject name = Line(gui, 26, NameColor, 15f, 50f, TextAnchor.MiddleCenter);
+            GameObject status = Line(gui, 19, StatusColor, -60f, 90f,
                 TextAnchor.UpperCenter);
             _title = title;
             _name = name;
