@@ -130,7 +130,7 @@ namespace InvasionMod.Infrastructure.Ui
                 return;
             }
 
-            _hint.Tick(atStones ? "[E] Swear a pact" : null);
+            _hint.Tick(atStones ? CovenantTable.StonesHint : null);
             if (atStones && pressed) { Open(); }
         }
 
@@ -350,7 +350,7 @@ namespace InvasionMod.Infrastructure.Ui
         {
             if (_covenants.ChangeBlockReason != null) { return _covenants.ChangeBlockReason; }
 
-            if (!atStones) { return "Go to the Sacrificial Stones to change your pact."; }
+            if (!atStones) { return CovenantTable.GoToStones; }
 
             long wait = _covenants.ChangeWaitSeconds;
             return wait <= 0L
