@@ -165,8 +165,7 @@ namespace InvasionMod.Infrastructure.Fx
         {
             if (_softDot == null) { _softDot = BuildSoftDot(); }
             // Queue 3100 draws after Unity's default transparent queue of 3000.
-            var material = new Material(shader) { mainTexture = _softDot, renderQueue = RenderQueue };
-            return material;
+            return new Material(shader) { mainTexture = _softDot, renderQueue = RenderQueue };
         }
 
         // One soft round mote, white so the particle colour alone decides its colour.

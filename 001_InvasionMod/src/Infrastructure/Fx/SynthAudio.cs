@@ -132,7 +132,7 @@ namespace InvasionMod.Infrastructure.Fx
         {
             // A and C sharp, E and the upper A: an A major chord.
             float[] notes = { 220f, 277.18f, 329.63f, 440f };
-            const int length = (int)(SampleRate * 2);
+            const int length = SampleRate * 2;
             var samples = new float[length];
             for (int i = 0; i < length; i++)
             {

@@ -180,8 +180,7 @@ namespace InvasionMod.Infrastructure.Ui
                 CloseSize);
             // 520 - 12 - 32 = 476, so the X button ends 12 from the right edge.
             SearchPanel.Place(closeButton, Width - CloseMargin - CloseSize, CloseMargin, CloseSize, CloseSize);
-            UnityEngine.UI.Button closeButtonComponent = closeButton.GetComponent<UnityEngine.UI.Button>();
-            closeButtonComponent.onClick.AddListener(Close);
+            closeButton.GetComponent<UnityEngine.UI.Button>().onClick.AddListener(Close);
 
             // Each group spans the whole panel, so its children use panel coordinates.
             _choices = Group(_panel.transform, "elegir");

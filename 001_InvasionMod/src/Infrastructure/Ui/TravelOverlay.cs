@@ -273,12 +273,11 @@ namespace InvasionMod.Infrastructure.Ui
             }
 
             const int size = 128;
-            Texture2D result = new Texture2D(size, size, TextureFormat.RGBA32, false)
+            // Cached before filling, so later calls return this texture without rebuilding it.
+            _softBlob = new Texture2D(size, size, TextureFormat.RGBA32, false)
             {
                 wrapMode = TextureWrapMode.Clamp
             };
-            // Cached before filling, so later calls return this texture without rebuilding it.
-            _softBlob = result;
             float c = (size - 1) / 2f;
             for (int y = 0; y < size; y++)
             {
@@ -307,11 +306,10 @@ namespace InvasionMod.Infrastructure.Ui
             }
 
             const int rows = 64;
-            Texture2D result = new Texture2D(1, rows, TextureFormat.RGBA32, false)
+            _riseGradient = new Texture2D(1, rows, TextureFormat.RGBA32, false)
             {
                 wrapMode = TextureWrapMode.Clamp
             };
-            _riseGradient = result;
             for (int y = 0; y < rows; y++)
             {
                 float t = y / (float)(rows - 1);
@@ -371,13 +369,10 @@ namespace InvasionMod.Infrastructure.Ui
             }
 
             // Titulo, destino y estado, centrados en pantalla.
-            GameObject title = Line(gui, 46, InvadingColor, 80f, 80f, TextAnchor.MiddleCenter);
-            GameObject name = Line(gui, 26, NameColor, 15f, 50f, TextAnchor.MiddleCenter);
-            GameObject status = Line(gui, 19, StatusColor, -60f, 90f,
+            _title = Line(gui, 46, InvadingColor, 80f, 80f, TextAnchor.MiddleCenter);
+            _name = Line(gui, 26, NameColor, 15f, 50f, TextAnchor.MiddleCenter);
+            _status = Line(gui, 19, StatusColor, -60f, 90f,
                 TextAnchor.UpperCenter);
-            _title = title;
-            _name = name;
-            _status = status;
         }
 
         private Color TitleColor(Color normal)
