@@ -174,7 +174,6 @@ namespace InvasionMod.Infrastructure.Ui
 
             _parent = want;
             _panel = gui.CreateWoodpanel(want, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, PanelWidth, PanelHeight(_admin));
-            _parent = want;
 
             GameObject title = gui.CreateText(_admin ? "Invasions (admin)" : "Invasions", _panel.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), Vector2.zero, gui.AveriaSerifBold, 24, gui.ValheimOrange, true, Color.black, ContentWidth, 32f);
             Place(title, Margin, 16f, ContentWidth, 32f);
