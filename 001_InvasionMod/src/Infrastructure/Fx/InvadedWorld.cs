@@ -79,26 +79,26 @@ namespace InvasionMod.Infrastructure.Fx
         }
 
         // Every day and night fog colour of the blend, pulled toward red with intensity.
-        private static void Redden(EnvSetup setup, float k)
+        private static void Redden(EnvSetup setup, float intensity)
         {
-            setup.m_fogColorDay = Reddened(setup.m_fogColorDay, k);
-            setup.m_fogColorMorning = Reddened(setup.m_fogColorMorning, k);
-            setup.m_fogColorEvening = Reddened(setup.m_fogColorEvening, k);
-            setup.m_fogColorNight = Reddened(setup.m_fogColorNight, k);
-            setup.m_fogColorSunDay = Reddened(setup.m_fogColorSunDay, k);
-            setup.m_fogColorSunMorning = Reddened(setup.m_fogColorSunMorning, k);
-            setup.m_fogColorSunEvening = Reddened(setup.m_fogColorSunEvening, k);
-            setup.m_fogColorSunNight = Reddened(setup.m_fogColorSunNight, k);
+            setup.m_fogColorDay = Reddened(setup.m_fogColorDay, intensity);
+            setup.m_fogColorMorning = Reddened(setup.m_fogColorMorning, intensity);
+            setup.m_fogColorEvening = Reddened(setup.m_fogColorEvening, intensity);
+            setup.m_fogColorNight = Reddened(setup.m_fogColorNight, intensity);
+            setup.m_fogColorSunDay = Reddened(setup.m_fogColorSunDay, intensity);
+            setup.m_fogColorSunMorning = Reddened(setup.m_fogColorSunMorning, intensity);
+            setup.m_fogColorSunEvening = Reddened(setup.m_fogColorSunEvening, intensity);
+            setup.m_fogColorSunNight = Reddened(setup.m_fogColorSunNight, intensity);
         }
 
         // Keeps the fog's brightness and pulls it toward red.
-        private static Color Reddened(Color color, float k)
+        private static Color Reddened(Color color, float intensity)
         {
             float gray = color.grayscale;
             // Example: a gray fog of 0.5 targets (0.75, 0.1, 0.075). At intensity 1 the lerp
             // factor is 0.7, giving about (0.675, 0.22, 0.2). The red target exceeds 1 once gray
             // passes about 0.67.
-            return Color.Lerp(color, new Color(gray * 1.5f, gray * 0.2f, gray * 0.15f, color.a), k * FogRedness);
+            return Color.Lerp(color, new Color(gray * 1.5f, gray * 0.2f, gray * 0.15f, color.a), intensity * FogRedness);
         }
 
         // The Mistlands rain setup, resolved once and kept. Without one the sky stays as it is for good.

@@ -73,10 +73,10 @@ namespace InvasionMod.Infrastructure.Fx
                 // without a jump in the waveform.
                 phase += 2 * Math.PI * WarHornFundamental * bend / SampleRate;
                 float tone = (float)(Math.Sin(phase) + 0.6 * Math.Sin(2 * phase) + 0.35 * Math.Sin(3 * phase) + 0.2 * Math.Sin(4 * phase));
-                float remaining = Mathf.Min(1f, t / 0.4f);
+                float swell = Mathf.Min(1f, t / 0.4f);
                 // Fades over the last 0.5 seconds and reaches zero at exactly three seconds.
-                float winding = Mathf.Min(1f, (3f - t) / 0.5f);
-                samples[index] = tone / HarmonicSum * 0.7f * remaining * winding;
+                float fade = Mathf.Min(1f, (3f - t) / 0.5f);
+                samples[index] = tone / HarmonicSum * 0.7f * swell * fade;
             }
             return Clip("cuerno", samples);
         }

@@ -237,16 +237,16 @@ namespace InvasionMod.Infrastructure.Fx
     internal sealed class LightFade : MonoBehaviour
     {
         private Light _light;
-        private float _start;
+        private float _startIntensity;
 
         internal float Seconds = 1f;
 
         private void Start()
         {
-            // Start runs before the first Update and after Flash has set the intensity, so _start
-            // holds the full flash strength.
+            // Start runs before the first Update and after Flash has set the intensity, so
+            // _startIntensity holds the full flash strength.
             _light = GetComponent<Light>();
-            _start = _light.intensity;
+            _startIntensity = _light.intensity;
         }
 
         private void Update()
@@ -254,7 +254,7 @@ namespace InvasionMod.Infrastructure.Fx
             // The fade is linear at a fixed rate: intensity 5 over 3 s drops about 1.67 per second
             // and reaches zero at 3 s. A Seconds of 0 gives an infinite step and darkens the light
             // on the first frame.
-            _light.intensity = Mathf.MoveTowards(_light.intensity, 0f, (_start / Seconds) * Time.deltaTime);
+            _light.intensity = Mathf.MoveTowards(_light.intensity, 0f, (_startIntensity / Seconds) * Time.deltaTime);
         }
     }
 }

@@ -456,10 +456,10 @@ namespace InvasionMod.Infrastructure.Ui
                             label.text = world.Compatible ? "Join" : "Blocked";
                         }
 
-                        Image button = _rowButtons[i].GetComponent<Image>();
-                        if (button != null)
+                        Image buttonImage = _rowButtons[i].GetComponent<Image>();
+                        if (buttonImage != null)
                         {
-                            button.color = world.Compatible ? new Color(1f, 1f, 1f, 1f) : new Color(0.5f, 0.5f, 0.5f, 0.7f);
+                            buttonImage.color = world.Compatible ? new Color(1f, 1f, 1f, 1f) : new Color(0.5f, 0.5f, 0.5f, 0.7f);
                         }
                     }
 

@@ -278,18 +278,18 @@ namespace InvasionMod.Infrastructure.Ui
             {
                 wrapMode = TextureWrapMode.Clamp
             };
-            float c = (size - 1) / 2f;
+            float centre = (size - 1) / 2f;
             for (int y = 0; y < size; y++)
             {
                 for (int x = 0; x < size; x++)
                 {
-                    float dx = (x - c) / c;
-                    float dy = (y - c) / c;
+                    float dx = (x - centre) / centre;
+                    float dy = (y - centre) / centre;
                     float r = Mathf.Clamp01(Mathf.Sqrt(dx * dx + dy * dy));
                     // Alpha exp(−4r²)·(1 − r) is 1 at the centre, about 0.18 at half radius, and 0
                     // at the edge. Clamp wrap keeps the edge from bleeding.
-                    float a = Mathf.Exp(-r * r * 4f) * (1f - r);
-                    _softBlob.SetPixel(x, y, new Color(1f, 1f, 1f, a));
+                    float alpha = Mathf.Exp(-r * r * 4f) * (1f - r);
+                    _softBlob.SetPixel(x, y, new Color(1f, 1f, 1f, alpha));
                 }
             }
 
