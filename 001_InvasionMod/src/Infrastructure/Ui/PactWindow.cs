@@ -54,7 +54,7 @@ namespace InvasionMod.Infrastructure.Ui
         /// <summary>
         /// The prompt sits 110 below the top of the screen rather than the indicator's default 70.
         /// </summary>
-        private readonly SearchIndicator _hint = new SearchIndicator(110f);
+        private readonly SearchIndicator _hint = new SearchIndicator(HintTop);
 
         private UnityEngine.GameObject _panel;
         private UnityEngine.GameObject _parent;
@@ -130,7 +130,7 @@ namespace InvasionMod.Infrastructure.Ui
                 return;
             }
 
-            _hint.Tick(atStones ? "[E] Swear a pact" : null);
+            _hint.Tick(atStones ? CovenantTable.StonesHint : null);
             if (atStones && pressed) { Open(); }
         }
 
@@ -180,8 +180,7 @@ namespace InvasionMod.Infrastructure.Ui
                 CloseSize);
             // 520 - 12 - 32 = 476, so the X button ends 12 from the right edge.
             SearchPanel.Place(closeButton, Width - CloseMargin - CloseSize, CloseMargin, CloseSize, CloseSize);
-            UnityEngine.UI.Button closeButtonComponent = closeButton.GetComponent<UnityEngine.UI.Button>();
-            closeButtonComponent.onClick.AddListener(Close);
+            closeButton.GetComponent<UnityEngine.UI.Button>().onClick.AddListener(Close);
 
             // Each group spans the whole panel, so its children use panel coordinates.
             _choices = Group(_panel.transform, "elegir");
@@ -350,11 +349,11 @@ namespace InvasionMod.Infrastructure.Ui
         {
             if (_covenants.ChangeBlockReason != null) { return _covenants.ChangeBlockReason; }
 
-            if (!atStones) { return "Go to the Sacrificial Stones to change your pact."; }
+            if (!atStones) { return CovenantTable.GoToStones; }
 
             long wait = _covenants.ChangeWaitSeconds;
             return wait <= 0L
-                ? "After you leave a pact, you must wait " + CovenantTable.WaitText(86400L) + " to swear another."
+                ? "After you leave a pact, you must wait " + CovenantTable.WaitText(CovenantTable.ChangeWaitSeconds) + " to swear another."
                 : CovenantTable.WaitMessage(wait);
         }
 

@@ -174,7 +174,6 @@ namespace InvasionMod.Infrastructure.Ui
 
             _parent = want;
             _panel = gui.CreateWoodpanel(want, new Vector2(0.5f, 0.5f), new Vector2(0.5f, 0.5f), Vector2.zero, PanelWidth, PanelHeight(_admin));
-            _parent = want;
 
             GameObject title = gui.CreateText(_admin ? "Invasions (admin)" : "Invasions", _panel.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), Vector2.zero, gui.AveriaSerifBold, 24, gui.ValheimOrange, true, Color.black, ContentWidth, 32f);
             Place(title, Margin, 16f, ContentWidth, 32f);
@@ -196,8 +195,8 @@ namespace InvasionMod.Infrastructure.Ui
             Place(_invadeButton, (PanelWidth - InvadeWidth) / 2f, 96f, InvadeWidth, 34f);
             _invadeButton.GetComponent<Button>().onClick.AddListener(() => Click("invadir un mundo al azar", _invade));
 
-            _pactTitle = gui.CreateText(string.Empty, _panel.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), Vector2.zero, gui.AveriaSerifBold, 18, gui.ValheimOrange, true, Color.black, ContentWidth, 32f);
-            Place(_pactTitle, Margin, PactTop, ContentWidth, 32f);
+            _pactTitle = gui.CreateText(string.Empty, _panel.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), Vector2.zero, gui.AveriaSerifBold, 18, gui.ValheimOrange, true, Color.black, ContentWidth, PactHeight);
+            Place(_pactTitle, Margin, PactTop, ContentWidth, PactHeight);
             FitText(_pactTitle, TextAnchor.MiddleCenter);
             _pactText = gui.CreateText(string.Empty, _panel.transform, new Vector2(0.5f, 1f), new Vector2(0.5f, 1f), Vector2.zero, gui.AveriaSerif, 14, Color.white, true, Color.black, ContentWidth, PactTextHeight);
             Place(_pactText, Margin, 172f, ContentWidth, PactTextHeight);
@@ -457,10 +456,10 @@ namespace InvasionMod.Infrastructure.Ui
                             label.text = world.Compatible ? "Join" : "Blocked";
                         }
 
-                        Image button = _rowButtons[i].GetComponent<Image>();
-                        if (button != null)
+                        Image buttonImage = _rowButtons[i].GetComponent<Image>();
+                        if (buttonImage != null)
                         {
-                            button.color = world.Compatible ? new Color(1f, 1f, 1f, 1f) : new Color(0.5f, 0.5f, 0.5f, 0.7f);
+                            buttonImage.color = world.Compatible ? new Color(1f, 1f, 1f, 1f) : new Color(0.5f, 0.5f, 0.5f, 0.7f);
                         }
                     }
 
