@@ -18,12 +18,12 @@ namespace InvasionMod.Infrastructure.Valheim
 
         public void Tick()
         {
-            var world = Time.time;
-            if (world < this._nextRepaint || ZNet.instance == null)
+            var now = Time.time;
+            if (now < this._nextRepaint || ZNet.instance == null)
             {
                 return;
             }
-            this._nextRepaint = world + RepaintSeconds;
+            this._nextRepaint = now + RepaintSeconds;
 
             var invading = ModServices.StatusProvider.InvasionActive;
             foreach (var player in Player.GetAllPlayers())

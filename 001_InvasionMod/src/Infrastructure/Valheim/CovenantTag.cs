@@ -26,19 +26,19 @@ namespace InvasionMod.Infrastructure.Valheim
         /// <summary>La marca de cualquier jugador, leida de su ZDO.</summary>
         internal static CovenantBadge Read(Player player)
         {
-            var view = player == null || player.m_nview == null ? null : player.m_nview.GetZDO();
-            return view == null
+            var zdo = player == null || player.m_nview == null ? null : player.m_nview.GetZDO();
+            return zdo == null
                 ? CovenantBadge.None
-                : CovenantBadge.FromCode(view.GetInt(Key, 0));
+                : CovenantBadge.FromCode(zdo.GetInt(Key, 0));
         }
 
         /// <summary>El ZDO solo se escribe desde donde se es owner.</summary>
         internal static void Mark(Player player, CovenantBadge badge)
         {
-            var view = player != null && player.m_nview != null && player.m_nview.IsOwner() ? player.m_nview.GetZDO() : null;
-            if (view != null && view.GetInt(Key, 0) != badge.Code)
+            var zdo = player != null && player.m_nview != null && player.m_nview.IsOwner() ? player.m_nview.GetZDO() : null;
+            if (zdo != null && zdo.GetInt(Key, 0) != badge.Code)
             {
-                view.Set(Key, badge.Code);
+                zdo.Set(Key, badge.Code);
             }
         }
 

@@ -32,10 +32,10 @@ namespace InvasionMod.Infrastructure.Valheim
         {
             // index must be within [0, Count). The list is fetched again on each call, so the
             // index refers to the current inventory order.
-            var excess = Items(Resolve())[index];
-            return new InventoryEntry(excess.m_shared?.m_name, excess.m_stack, excess.m_durability,
-                                      excess.m_quality, excess.m_variant, excess.m_worldLevel,
-                                      excess.m_crafterID, excess.m_crafterName, excess.m_equipped);
+            var item = Items(Resolve())[index];
+            return new InventoryEntry(item.m_shared?.m_name, item.m_stack, item.m_durability,
+                                      item.m_quality, item.m_variant, item.m_worldLevel,
+                                      item.m_crafterID, item.m_crafterName, item.m_equipped);
         }
 
         /// <summary>El nombre del prefab del drop; el nombre compartido si no

@@ -63,9 +63,9 @@ namespace InvasionMod.Infrastructure.World
                 return;
             }
 
-            var before = ZoneSystem.instance;
+            var zone = ZoneSystem.instance;
             var modKey = BossTable.ModKeyName(boss.Prefab);
-            if (!before.GetGlobalKey(modKey))
+            if (!zone.GetGlobalKey(modKey))
             {
                 _log.Info(
                     "WorldGate: jefe registrado por el mod: " + boss.Prefab
