@@ -81,25 +81,25 @@ namespace InvasionMod.Infrastructure.Mods
 
         private void ReportToLog(IReadOnlyDictionary<string, string> names)
         {
-            StringBuilder b = new StringBuilder();
-            b.AppendLine("[InvasionMod] Set de plugins: " + (names.Count - _foreignNames.Count) +
+            StringBuilder report = new StringBuilder();
+            report.AppendLine("[InvasionMod] Set de plugins: " + (names.Count - _foreignNames.Count) +
                          " permitidos, " + _foreignNames.Count + " de mas, huella " + _fingerprint);
 
             List<KeyValuePair<string, string>> sorted = new List<KeyValuePair<string, string>>(names);
-            sorted.Sort((a, b2) => string.Compare(a.Key, b2.Key, StringComparison.Ordinal));
-            foreach (KeyValuePair<string, string> p in sorted)
+            sorted.Sort((left, right) => string.Compare(left.Key, right.Key, StringComparison.Ordinal));
+            foreach (KeyValuePair<string, string> plugin in sorted)
             {
-                string tag = _allowed.Contains(p.Key) ? "permitido" : "de mas";
-                b.AppendLine("    " + tag.PadRight(10) + p.Key + "  " + p.Value);
+                string tag = _allowed.Contains(plugin.Key) ? "permitido" : "de mas";
+                report.AppendLine("    " + tag.PadRight(10) + plugin.Key + "  " + plugin.Value);
             }
 
             if (_foreignNames.Count > 0)
             {
-                _log.Warning(b.ToString().TrimEnd());
+                _log.Warning(report.ToString().TrimEnd());
                 return;
             }
 
-            _log.Info(b.ToString().TrimEnd());
+            _log.Info(report.ToString().TrimEnd());
         }
 
         private IReadOnlyDictionary<string, string> Names()

@@ -231,7 +231,7 @@ namespace InvasionMod.Infrastructure.Net
             ZRoutedRpc.instance.Register<int>(RpcInvaderPact, (sender, badge) => onInvaderPact(sender, badge));
             ZRoutedRpc.instance.Register<int>(RpcInvaderArrived, (sender, tier) => onInvaderArrived(sender, tier));
             ZRoutedRpc.instance.Register<bool>(RpcInvasionState, (sender, active) => onInvasionState(sender, active));
-            ZRoutedRpc.instance.Register<Vector3>(RpcSpawnAnchor, (sender, p) => onSpawnAnchor(sender, new SpawnPoint(p.x, p.y, p.z)));
+            ZRoutedRpc.instance.Register<Vector3>(RpcSpawnAnchor, (sender, position) => onSpawnAnchor(sender, new SpawnPoint(position.x, position.y, position.z)));
             ZRoutedRpc.instance.Register<ZPackage>(RpcVisitorReport, (sender, package) => onVisitorReport(sender, ReadReport(package)));
             ZRoutedRpc.instance.Register<string>(RpcExpelled, (sender, reason) => onExpelled(sender, reason));
 
