@@ -168,7 +168,7 @@ namespace InvasionMod.Infrastructure.Mods
             }
 
             _log.Warning("TierTable: estos items no tienen receta ni material en la tabla, asi que caen en rango " +
-                         $"{TierScale.Name(0)} y SIEMPRE pasan. Si alguno no deberia pasar, agregalo a la tabla:\n  " +
+                         $"{TierScale.Name(TierScale.Min)} y SIEMPRE pasan. Si alguno no deberia pasar, agregalo a la tabla:\n  " +
                          string.Join("\n  ", unclassifiedNames));
         }
 

@@ -81,7 +81,7 @@ namespace InvasionMod.Infrastructure.Net
                 return;
             }
 
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, RpcSetPvp, forced);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcSetPvp, forced);
         }
 
         public void BroadcastGate(int tier, HostSkills hostSkills)
@@ -91,7 +91,7 @@ namespace InvasionMod.Infrastructure.Net
                 return;
             }
 
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, RpcSetGate, tier, WriteSkills(hostSkills));
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcSetGate, tier, WriteSkills(hostSkills));
         }
 
         private static ZPackage WriteSkills(HostSkills skills)
@@ -143,7 +143,7 @@ namespace InvasionMod.Infrastructure.Net
                 return;
             }
 
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, RpcHostDied, hostName, killerPeer);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcHostDied, hostName, killerPeer);
         }
 
         public void SendExpelled(long peer, string reason)
@@ -163,7 +163,7 @@ namespace InvasionMod.Infrastructure.Net
                 return;
             }
 
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, RpcPlayerDied, playerName, killerPeer);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcPlayerDied, playerName, killerPeer);
         }
 
         public void AnnounceInvader(int characterTier, int covenantBadge)
@@ -189,7 +189,7 @@ namespace InvasionMod.Infrastructure.Net
                 return;
             }
 
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, RpcInvasionState, active);
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, RpcInvasionState, active);
         }
 
         public void SendSpawnAnchor(long peer, SpawnPoint hostPosition)

@@ -56,7 +56,7 @@ namespace InvasionMod.Infrastructure.Valheim
 
         private static void Refresh(Player player, int rank)
         {
-            for (var i = 1; i <= 2; i++)
+            for (var i = 1; i <= CovenantTable.MaxRank; i++)
             {
                 var prior = player.transform.Find(AuraPrefix + i);
                 if (prior != null && i != rank)
