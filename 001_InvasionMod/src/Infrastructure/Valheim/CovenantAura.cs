@@ -123,9 +123,5 @@ namespace InvasionMod.Infrastructure.Valheim
                 });
             }
         }
-
-        public CovenantAura()
-        {
-        }
     }
 }
