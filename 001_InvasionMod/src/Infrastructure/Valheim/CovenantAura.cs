@@ -18,12 +18,12 @@ namespace InvasionMod.Infrastructure.Valheim
 
         public void Tick()
         {
-            var world = Time.time;
-            if (world < this._nextRepaint || ZNet.instance == null)
+            var now = Time.time;
+            if (now < this._nextRepaint || ZNet.instance == null)
             {
                 return;
             }
-            this._nextRepaint = world + RepaintSeconds;
+            this._nextRepaint = now + RepaintSeconds;
 
             var invading = ModServices.StatusProvider.InvasionActive;
             foreach (var player in Player.GetAllPlayers())
@@ -56,7 +56,7 @@ namespace InvasionMod.Infrastructure.Valheim
 
         private static void Refresh(Player player, int rank)
         {
-            for (var i = 1; i <= 2; i++)
+            for (var i = 1; i <= CovenantTable.MaxRank; i++)
             {
                 var prior = player.transform.Find(AuraPrefix + i);
                 if (prior != null && i != rank)
@@ -122,10 +122,6 @@ namespace InvasionMod.Infrastructure.Valheim
                     MinRise = .9f, MaxRise = 1.5f, Spread = .02f, MaxParticles = 80
                 });
             }
-        }
-
-        public CovenantAura()
-        {
         }
     }
 }
