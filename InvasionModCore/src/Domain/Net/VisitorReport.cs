@@ -99,8 +99,8 @@ namespace InvasionMod.Core.Domain.Net
             // An unreadable version on either side counts as a mismatch. Only major and minor must
             // agree: 0.2.1 and 0.2.9 pass, 0.3.0 does not.
             if (!ModVersion.TryParse(report.ModVersion, out var visitorVersion)
-                || !ModVersion.TryParse(hostVersion, out var parsedHost)
-                || !visitorVersion.IsSameMinorAs(parsedHost))
+                || !ModVersion.TryParse(hostVersion, out var parsedHostVersion)
+                || !visitorVersion.IsSameMinorAs(parsedHostVersion))
             {
                 return forVisitor
                     ? $"you have version {report.ModVersion} of the mod and the host has {hostVersion}. Install the same version"
