@@ -197,7 +197,7 @@ namespace InvasionMod.Core.Application.UseCases
                 TierText = parsed ? TierScale.Name(tier) : "?",
             };
 
-            var verdict = LobbyCompatibilityPolicy.Evaluate(descriptor, _localVersion, _localFingerprint(), modlist: null);
+            var verdict = LobbyCompatibilityPolicy.Evaluate(descriptor, _localVersion, _localFingerprint(), modsMismatchDetail: null);
 
             // Solo si versión y mods encajan se comprueba la distancia de nivel.
             if (verdict.Compatible)

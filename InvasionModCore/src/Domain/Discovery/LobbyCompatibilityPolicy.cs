@@ -16,7 +16,7 @@ namespace InvasionMod.Core.Domain.Discovery
             LobbyDescriptor lobby,
             string localVersion,
             string localFingerprint,
-            string modlist)
+            string modsMismatchDetail)
         {
             if (lobby == null)
             {
@@ -38,7 +38,7 @@ namespace InvasionMod.Core.Domain.Discovery
                 return LobbyCompatibility.Blocked("used hammer or creative mode (free building or crafting).");
             }
 
-            LobbyCompatibility mods = CheckMods(lobby, localFingerprint, modlist);
+            LobbyCompatibility mods = CheckMods(lobby, localFingerprint, modsMismatchDetail);
             // Ok is a single shared instance with a null Reason.
             return mods ?? LobbyCompatibility.Ok;
         }

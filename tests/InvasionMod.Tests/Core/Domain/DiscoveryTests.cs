@@ -38,8 +38,8 @@ namespace InvasionMod.Tests.Core.Domain
         [Fact]
         public void Other_mods_block_with_the_detail_or_else_both_fingerprints()
         {
-            Assert.Contains("Valheim+", LobbyCompatibilityPolicy.Evaluate(Lobby(fingerprint: "zzz"), "0.9.8", "abc", modlist: "Valheim+").Reason);
-            string raw = LobbyCompatibilityPolicy.Evaluate(Lobby(fingerprint: "zzz"), "0.9.8", "abc", modlist: null).Reason;
+            Assert.Contains("Valheim+", LobbyCompatibilityPolicy.Evaluate(Lobby(fingerprint: "zzz"), "0.9.8", "abc", modsMismatchDetail: "Valheim+").Reason);
+            string raw = LobbyCompatibilityPolicy.Evaluate(Lobby(fingerprint: "zzz"), "0.9.8", "abc", modsMismatchDetail: null).Reason;
             Assert.Contains("zzz", raw);
             Assert.Contains("abc", raw);
             Assert.False(LobbyCompatibilityPolicy.Evaluate(Lobby(fingerprint: ""), "0.9.8", "abc", null).Compatible);
