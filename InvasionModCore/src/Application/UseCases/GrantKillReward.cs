@@ -65,10 +65,10 @@ namespace InvasionMod.Core.Application.UseCases
             };
             // An invader gets it back home; otherwise it goes in the bag, and to the
             // stash for the next load when the bag is full.
-            bool atHome = _visit.IsInvader;
+            bool deliveredAtHome = _visit.IsInvader;
             // Only outside an invader role does the bag get a try. A failed Add sends the item to
             // the stash instead of dropping it.
-            if (!atHome && _inventory.HasLocalPlayer && _inventory.Add(item))
+            if (!deliveredAtHome && _inventory.HasLocalPlayer && _inventory.Add(item))
             {
                 _inventory.NotifyChanged();
                 _log.Info("Recompensa por matar a un jugador: " + name + " (" + prefab + "), en la mochila.");
@@ -80,9 +80,9 @@ namespace InvasionMod.Core.Application.UseCases
                 return null;
             }
             _log.Info("Recompensa por matar a un jugador: " + name + " (" + prefab + "), "
-                + (atHome ? "se entrega al volver a casa." : "no entro en la mochila, se entrega en la proxima carga."));
+                + (deliveredAtHome ? "se entrega al volver a casa." : "no entro en la mochila, se entrega en la proxima carga."));
             // Ending up in the stash without being an invader means the bag refused the item.
-            return atHome ? AtHome(name) : InventoryFull(name);
+            return deliveredAtHome ? AtHome(name) : InventoryFull(name);
         }
     }
 }

@@ -66,7 +66,7 @@ namespace InvasionMod.Core.Application.UseCases
         public void Tick()
         {
             var forced = _status.IsPvpForced;
-            var was = _wasForced;
+            var wasForced = _wasForced;
             // Updated before any early return, so the off-transition below is seen exactly once:
             // on the first tick after forcing stops.
             _wasForced = forced;
@@ -85,7 +85,7 @@ namespace InvasionMod.Core.Application.UseCases
             // puntos que tampoco ven el cambio. Solo aqui, justo al apagarse, para
             // no mandarle el estado al juego cada cuadro (Player.SetPVP empuja el
             // PVP a los invitados por RPC).
-            if (!was || !_player.HasLocalPlayer || !_player.IsPvpEnabled)
+            if (!wasForced || !_player.HasLocalPlayer || !_player.IsPvpEnabled)
             {
                 return;
             }

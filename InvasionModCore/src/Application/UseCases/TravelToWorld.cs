@@ -341,10 +341,10 @@ namespace InvasionMod.Core.Application.UseCases
             _log.Warning("Viaje a '" + _destinationName + "' cancelado: " + message);
             _telemetry.Event("travel_failed", message);
             // Copied before Reset clears it, because the error display and notice still need it.
-            var label = _shortName;
+            var shortName = _shortName;
             Reset();
-            _view.ShowError(label, message, ErrorSeconds);
-            _notifier.NotifyPlayer("Could not join " + label + ". " + message);
+            _view.ShowError(shortName, message, ErrorSeconds);
+            _notifier.NotifyPlayer("Could not join " + shortName + ". " + message);
         }
 
         private void Reset()
