@@ -81,7 +81,7 @@ namespace InvasionMod.Core.Application.UseCases
             }
 
             string message = reward == null ? Message(playerName) : KillMessage(playerName, reward);
-            _log.Info("Muerte en la sesion: " + message + " (peer " + sender.ToString() + ").");
+            _log.Info("Muerte en la sesion: " + message + " (peer " + sender + ").");
             // Tick runs right away, so a message shows immediately when the pace allows. Otherwise
             // it waits for the HUD's next Tick.
             _pending.Enqueue(message);
