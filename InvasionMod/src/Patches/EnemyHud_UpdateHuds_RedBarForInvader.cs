@@ -107,7 +107,7 @@ namespace InvasionMod.Patches
             if (line.Text.text != title) line.Text.text = title;
             // Rank 2 or above is gold regardless of covenant. Otherwise Red is red and
             // anything else is blue.
-            Color color = badge.Rank >= 2 ? HighestTitleColor
+            Color color = badge.Rank >= CovenantTable.MaxRank ? HighestTitleColor
                 : badge.Covenant == Covenant.Red ? RedTitleColor
                 : BlueTitleColor;
             if (line.Text.color != color) line.Text.color = color;

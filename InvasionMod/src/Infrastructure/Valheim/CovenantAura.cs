@@ -48,7 +48,7 @@ namespace InvasionMod.Infrastructure.Valheim
         {
             var player = CovenantTag.FindPeer(killerPeer);
             var badge = CovenantTag.Read(player);
-            if (player != null && badge.Covenant == Covenant.Blue && badge.Rank >= 2)
+            if (player != null && badge.Covenant == Covenant.Blue && badge.Rank >= CovenantTable.MaxRank)
             {
                 WorldFx.GuardianBeam(player.transform.position);
             }
@@ -80,7 +80,7 @@ namespace InvasionMod.Infrastructure.Valheim
         {
             var root = new GameObject(AuraPrefix + rank);
             root.transform.SetParent(player.transform, false);
-            var scale = rank >= 2 ? 1.6f : 1f;
+            var scale = rank >= CovenantTable.MaxRank ? 1.6f : 1f;
 
             var glowObject = new GameObject("luz");
             glowObject.transform.SetParent(root.transform, false);
@@ -111,7 +111,7 @@ namespace InvasionMod.Infrastructure.Valheim
                 MinRise = .05f, MaxRise = .35f, Spread = .02f, MaxParticles = 140
             });
 
-            if (rank >= 2) // Rango 2: luz y particulas mayores y una espiral dorada que sube
+            if (rank >= CovenantTable.MaxRank) // Rango 2: luz y particulas mayores y una espiral dorada que sube
             {
                 ParticleFx.Add(root, "espiral", new ParticleSpec
                 {

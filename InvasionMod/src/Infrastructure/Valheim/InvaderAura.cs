@@ -70,7 +70,7 @@ namespace InvasionMod.Infrastructure.Valheim
             var strength = InvasionFxRules.StreakIntensity(InvaderTag.Streak(player));
             var badge = CovenantTag.Read(player);
             var touched = badge.Covenant == Covenant.Red
-                && badge.Rank >= 2;
+                && badge.Rank >= CovenantTable.MaxRank;
 
             // --- Luz roja en el pecho (es una bola que respira, por AuraPulse).
             var lightObj = new GameObject("luz");
