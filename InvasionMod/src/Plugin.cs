@@ -68,12 +68,12 @@ namespace InvasionMod
                 {
                     // The status block reason takes precedence over the mod-set policy. Either one
                     // stops the panel from opening and closes it if it is already open.
-                    string blockNow = ModServices.StatusProvider.PanelBlockReason
+                    string blockReason = ModServices.StatusProvider.PanelBlockReason
                         ?? Core.Domain.Mods.ModSetPolicy.BlockReason(ModServices.Mods.ForeignNames);
-                    if (blockNow != null)
+                    if (blockReason != null)
                     {
                         if (ModServices.SearchPanel.IsOpen) ModServices.SearchPanel.Close();
-                        ModServices.Notifier.NotifyPlayer(blockNow);
+                        ModServices.Notifier.NotifyPlayer(blockReason);
                     }
                     else
                     {

@@ -13,7 +13,7 @@ namespace InvasionMod.Patches
     [HarmonyPatch(typeof(EnemyHud), nameof(EnemyHud.UpdateHuds))]
     internal static class EnemyHud_UpdateHuds_RedBarForInvader
     {
-        private static readonly Color NameColor = Color.red;
+        private static readonly Color InvaderNameColor = Color.red;
         private static readonly Color DefenderNameColor = new Color(0.35f, 0.65f, 1f, 1f);
         private const float OutlineWidth = 0.25f;
         private static readonly Color OutlineColor = Color.black;
@@ -141,7 +141,7 @@ namespace InvasionMod.Patches
         {
             if (hud.m_healthFastFriendly != null) hud.m_healthFastFriendly.SetColor(Color.red);
             if (hud.m_healthSlow != null) hud.m_healthSlow.SetColor(Color.red);
-            PaintName(hud, NameColor);
+            PaintName(hud, InvaderNameColor);
         }
 
         private static void PaintName(EnemyHud.HudData hud, Color color)

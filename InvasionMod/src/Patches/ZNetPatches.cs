@@ -98,7 +98,7 @@ internal static class ZNet_Awake_RegisterRpc
                 // Solo si el que envia es invasor se nombra al asesino con su titulo.
                 if (victimWasInvader)
                 {
-                    titledKiller = CovenantTag.TitledName(CovenantTag.FindPeer(killer));
+                    titledKiller = CovenantTag.TitledName(CovenantTag.FindPlayer(killer));
 
                     CovenantAura.OnInvaderSlain(killer);
                 }

@@ -46,7 +46,7 @@ namespace InvasionMod.Infrastructure.Valheim
         /// desde donde esta.</summary>
         internal static void OnInvaderSlain(long killerPeer)
         {
-            var player = CovenantTag.FindPeer(killerPeer);
+            var player = CovenantTag.FindPlayer(killerPeer);
             var badge = CovenantTag.Read(player);
             if (player != null && badge.Covenant == Covenant.Blue && badge.Rank >= CovenantTable.MaxRank)
             {

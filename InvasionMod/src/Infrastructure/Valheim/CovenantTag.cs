@@ -42,7 +42,7 @@ namespace InvasionMod.Infrastructure.Valheim
             }
         }
 
-        internal static Player FindPeer(long peer)
+        internal static Player FindPlayer(long peer)
         {
             if (peer == 0L)
             {

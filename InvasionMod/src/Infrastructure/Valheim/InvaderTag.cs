@@ -46,7 +46,7 @@ namespace InvasionMod.Infrastructure.Valheim
 
         /// <summary>¿El peer es un invasor?</summary>
         internal static bool IsInvaderPeer(long peer)
-            => IsInvader(CovenantTag.FindPeer(peer));
+            => IsInvader(CovenantTag.FindPlayer(peer));
 
         /// <summary>El segundo del reloj de ZNet en el que la visita empezo,
         /// segun el tag. 0 si ese jugador no es invasor o aun no ha llegado
