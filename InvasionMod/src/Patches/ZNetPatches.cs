@@ -170,13 +170,11 @@ internal static class ZNet_Awake_RegisterRpc
 
     private static void OnGate(long sender, int tier, Core.Domain.Progression.HostSkills hostSkills)
     {
-        long serverPeerId = InvasionModNet.ServerPeerId;
-
         try
         {
             // OnGateAccepted corre solo cuando el veredicto es aceptado.
             Core.Domain.Net.GateAuthorityVerdict verdict =
-                ModServices.GateReceiver.Execute(tier, hostSkills, sender, serverPeerId);
+                ModServices.GateReceiver.Execute(tier, hostSkills, sender, InvasionModNet.ServerPeerId);
 
             // Any verdict other than Accepted leaves compliance untouched.
             if (verdict == Core.Domain.Net.GateAuthorityVerdict.Accepted)
