@@ -98,7 +98,7 @@ internal static class ZNet_Awake_RegisterRpc
                 // Solo si el que envia es invasor se nombra al asesino con su titulo.
                 if (victimWasInvader)
                 {
-                    titledKiller = CovenantTag.TitledName(CovenantTag.FindPeer(killer));
+                    titledKiller = CovenantTag.TitledName(CovenantTag.FindPlayer(killer));
 
                     CovenantAura.OnInvaderSlain(killer);
                 }
@@ -170,13 +170,11 @@ internal static class ZNet_Awake_RegisterRpc
 
     private static void OnGate(long sender, int tier, Core.Domain.Progression.HostSkills hostSkills)
     {
-        long serverPeerId = InvasionModNet.ServerPeerId;
-
         try
         {
             // OnGateAccepted corre solo cuando el veredicto es aceptado.
             Core.Domain.Net.GateAuthorityVerdict verdict =
-                ModServices.GateReceiver.Execute(tier, hostSkills, sender, serverPeerId);
+                ModServices.GateReceiver.Execute(tier, hostSkills, sender, InvasionModNet.ServerPeerId);
 
             // Any verdict other than Accepted leaves compliance untouched.
             if (verdict == Core.Domain.Net.GateAuthorityVerdict.Accepted)
