@@ -8,7 +8,7 @@ namespace InvasionMod.Infrastructure.Fx
     {
         /// <summary>
         /// Red is shared by the arrival, ashes and beacon effects and by every covenant other than
-        /// Guardian. The pale tones only tint pact particles.
+        /// Blue. The pale tones only tint pact particles.
         /// </summary>
         private static readonly Color Red = new Color(1f, 0.12f, 0.08f, 1f);
         private static readonly Color Gold = new Color(1f, 0.78f, 0.35f, 1f);
