@@ -44,10 +44,10 @@ namespace InvasionMod.Infrastructure.World
             // Los dos canales: primero la clave vanilla, luego la que anota el mod.
             if (boss.VanillaKey != null)
             {
-                var known = VanillaKeys.TryGetValue(boss.VanillaKey, out GlobalKeys key)
+                var defeated = VanillaKeys.TryGetValue(boss.VanillaKey, out GlobalKeys key)
                     ? zone.GetGlobalKey(key)
                     : zone.GetGlobalKey(boss.VanillaKey);
-                if (known)
+                if (defeated)
                 {
                     return true;
                 }
