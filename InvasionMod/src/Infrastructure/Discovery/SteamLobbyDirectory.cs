@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using InvasionMod.Core.Application.Ports;
+using InvasionMod.Core.Domain.Discovery;
 using InvasionMod.Infrastructure.Config;
 using Steamworks;
 
@@ -47,7 +48,7 @@ namespace InvasionMod.Infrastructure.Discovery
             // Sin el filtro por cadena, la lista devuelve TODOS los lobbies, no solo los de la
             // comunidad: Steam aplica el filtro de clave/valor del lado del servidor cuando se lo pedimos.
             SteamMatchmaking.AddRequestLobbyListStringFilter(
-                "invasionmod_active",
+                LobbyKeys.Active,
                 "1",
                 ELobbyComparison.k_ELobbyComparisonEqual);
 

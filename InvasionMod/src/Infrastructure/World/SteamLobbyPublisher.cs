@@ -1,5 +1,6 @@
 using System;
 using InvasionMod.Core.Application.Ports;
+using InvasionMod.Core.Domain.Discovery;
 using InvasionMod.Core.Domain.Tiers;
 using InvasionMod.Core.Domain.Visit;
 
@@ -10,13 +11,6 @@ namespace InvasionMod.Infrastructure.World
     /// invasiones, la version, el rango, la contrasena, la huella de mods y el modo creativo.</summary>
     internal sealed class SteamLobbyPublisher : IWorldLobbyPublisher
     {
-        private const string ActiveKey = "invasionmod_active";
-        private const string VersionKey = "invasionmod_version";
-        private const string TierKey = "invasionmod_tier";
-        private const string PasswordKey = "invasionmod_password";
-        private const string FingerprintKey = "invasionmod_mods";
-        private const string CreativeKey = "invasionmod_creative";
-
         private readonly VisitSession _session;
         private readonly ISessionContext _context;
         private readonly IWorldProgressSource _world;
@@ -60,20 +54,20 @@ namespace InvasionMod.Infrastructure.World
             var password = _password != null ? _password() : string.Empty;
             var fingerprint = _fingerprint != null ? _fingerprint() : string.Empty;
 
-            Steamworks.SteamMatchmaking.SetLobbyData(lobby, ActiveKey, active ? "1" : "0");
-            Steamworks.SteamMatchmaking.SetLobbyData(lobby, VersionKey, _version);
-            Steamworks.SteamMatchmaking.SetLobbyData(lobby, TierKey, tier.ToString());
-            Steamworks.SteamMatchmaking.SetLobbyData(lobby, PasswordKey, password);
-            Steamworks.SteamMatchmaking.SetLobbyData(lobby, FingerprintKey, fingerprint);
-            Steamworks.SteamMatchmaking.SetLobbyData(lobby, CreativeKey, creative ? "1" : "0");
+            Steamworks.SteamMatchmaking.SetLobbyData(lobby, LobbyKeys.Active, active ? "1" : "0");
+            Steamworks.SteamMatchmaking.SetLobbyData(lobby, LobbyKeys.Version, _version);
+            Steamworks.SteamMatchmaking.SetLobbyData(lobby, LobbyKeys.Tier, tier.ToString());
+            Steamworks.SteamMatchmaking.SetLobbyData(lobby, LobbyKeys.Password, password);
+            Steamworks.SteamMatchmaking.SetLobbyData(lobby, LobbyKeys.Mods, fingerprint);
+            Steamworks.SteamMatchmaking.SetLobbyData(lobby, LobbyKeys.CreativeUsed, creative ? "1" : "0");
 
             _log.Info(
                 "Lobby de Steam (" + lobby.m_SteamID + ") actualizado: "
-                + ActiveKey + "=" + active + ", "
-                + VersionKey + "=" + _version + ", "
-                + TierKey + "=" + TierScale.Name(tier) + ", "
-                + FingerprintKey + "=" + fingerprint + ", "
-                + CreativeKey + "=" + creative);
+                + LobbyKeys.Active + "=" + active + ", "
+                + LobbyKeys.Version + "=" + _version + ", "
+                + LobbyKeys.Tier + "=" + TierScale.Name(tier) + ", "
+                + LobbyKeys.Mods + "=" + fingerprint + ", "
+                + LobbyKeys.CreativeUsed + "=" + creative);
         }
     }
 }
