@@ -1,9 +1,7 @@
 using System;
-using HarmonyLib;
 using InvasionMod.Core.Application.Ports;
 using InvasionMod.Core.Domain.Tiers;
 using UnityEngine;
-using UnityEngine.UI;
 
 using InvasionMod.Core.Domain.Visit;
 using InvasionMod.Infrastructure.Fx;

@@ -1,5 +1,4 @@
 using InvasionMod.Core.Application.Ports;
-using UnityEngine;
 
 namespace InvasionMod.Infrastructure.Travel
 {

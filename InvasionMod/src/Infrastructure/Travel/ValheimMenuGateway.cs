@@ -1,6 +1,4 @@
 using InvasionMod.Core.Application.Ports;
-using TMPro;
-using UnityEngine;
 
 namespace InvasionMod.Infrastructure.Travel
 {

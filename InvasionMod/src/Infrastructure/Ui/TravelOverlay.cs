@@ -1,5 +1,3 @@
-using System;
-using HarmonyLib;
 using Jotunn.Managers;
 using UnityEngine;
 using UnityEngine.UI;

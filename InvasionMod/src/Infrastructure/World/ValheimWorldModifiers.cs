@@ -1,6 +1,5 @@
 using System;
 using InvasionMod.Core.Domain.World;
-using UnityEngine;
 
 namespace InvasionMod.Infrastructure.World
 {
